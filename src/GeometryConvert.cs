@@ -1,0 +1,1426 @@
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Selection;
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Text;
+using System.Windows.Forms;
+using System.Xml;
+using Application = Autodesk.Revit.ApplicationServices.Application;
+using Button = System.Windows.Forms.Button;
+using CheckBox = System.Windows.Forms.CheckBox;
+using Color = System.Drawing.Color;
+using Control = System.Windows.Forms.Control;
+using Form = System.Windows.Forms.Form;
+using Label = System.Windows.Forms.Label;
+using Point = System.Drawing.Point;
+
+namespace GeometryConvert
+{
+	[Transaction(TransactionMode.Manual)]
+	[Regeneration(RegenerationOption.Manual)]
+	public class GeometryConvert : IExternalCommand
+	{
+		public class RoomPickFilter : ISelectionFilter
+		{
+			public bool AllowElement(Element e)
+			{
+				// Only room elements pass this selection filter. Reference picking is refused, so
+				// only whole elements can be chosen.
+				return e.Category.Id.IntegerValue.Equals((int)BuiltInCategory.OST_Rooms);
+			}
+
+			public bool AllowReference(Reference r, XYZ p)
+			{
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// Divisor applied to every exported coordinate and height.
+		/// </summary>
+		public double Morphk = 3.28;
+
+		public Form form;
+
+		public void button1_Click(object sender, EventArgs e)
+		{
+			form.Close();
+		}
+
+		public Autodesk.Revit.UI.Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+		{
+			UIApplication uiapp = commandData.Application;
+			Document document = uiapp.ActiveUIDocument.Document;
+			Element spifi = document.ProjectInformation;
+			// Output is written next to the project file as <project path>_Converted.xml, and any
+			// existing file there is replaced.
+			string PathToXML = document.PathName + "_Converted.xml";
+			createXML(PathToXML, document);
+			TaskDialog taskDialog = new TaskDialog("Конвертация");
+			taskDialog.MainInstruction = "Конвертация геометрии успешно завершена!";
+			taskDialog.Show();
+			return Autodesk.Revit.UI.Result.Succeeded;
+		}
+
+		private void GetDoors(Document document)
+		{
+			FilteredElementCollector filteredElementCollector = new FilteredElementCollector(document);
+			filteredElementCollector.OfClass(typeof(Wall)).ToElements();
+			foreach (Element item in filteredElementCollector)
+			{
+				Wall wall = item as Wall;
+				LocationCurve locationCurve = wall.Location as LocationCurve;
+				foreach (ElementId item2 in wall.FindInserts(true, true, true, true))
+				{
+					Element element = document.GetElement(item2);
+					if (element.Category.Name == "Doors" || element.Category.Name == "Двери")
+					{
+						BoundingBoxXYZ boundingBoxXYZ = element.get_BoundingBox(null);
+						_ = locationCurve.Curve.Project(boundingBoxXYZ.Min).XYZPoint;
+						_ = locationCurve.Curve.Project(boundingBoxXYZ.Max).XYZPoint;
+					}
+					if (element.Category.Name == "Windows" || element.Category.Name == "Окна")
+					{
+						element.get_BoundingBox(null);
+					}
+				}
+			}
+		}
+
+		private void GetStairInfo(Document document)
+		{
+			FilteredElementCollector filteredElementCollector = new FilteredElementCollector(document);
+			foreach (Element item in filteredElementCollector.OfClass(typeof(StairsLanding)).ToElements())
+			{
+			}
+			filteredElementCollector = new FilteredElementCollector(document);
+			foreach (Element item2 in filteredElementCollector.OfClass(typeof(StairsRun)).ToElements())
+			{
+			}
+		}
+
+		private void Getinfo_Level(Document document)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			int num = 0;
+			FilteredElementCollector filteredElementCollector = new FilteredElementCollector(document);
+			foreach (Element item in filteredElementCollector.OfClass(typeof(Level)).ToElements())
+			{
+				Level level = item as Level;
+				if (level != null)
+				{
+					stringBuilder.Append("\nLevel Name: " + level.Name);
+					filteredElementCollector = new FilteredElementCollector(document);
+					filteredElementCollector.OfCategory(BuiltInCategory.OST_Rooms);
+					Room room = null;
+					foreach (Element item2 in filteredElementCollector)
+					{
+						room = item2 as Room;
+						if (room.LevelId == level.Id)
+						{
+							stringBuilder.Append("\n" + room.Name);
+						}
+					}
+					num++;
+				}
+			}
+			stringBuilder.Append("\n\n There are " + num + " levels in the document!");
+			TaskDialog.Show("Revit", stringBuilder.ToString());
+		}
+
+		private void Getinfo_Room(Room room, Document document)
+		{
+			string text = "Room: ";
+			text = text + "\nRoom Name: " + room.Name;
+			LocationPoint locationPoint = room.Location as LocationPoint;
+			XYZ point = locationPoint.Point;
+			text = text + "\nRoom position: " + XYZToString(point);
+			text = text + "\nRoom number: " + room.Number;
+			SpatialElementBoundaryOptions options = new SpatialElementBoundaryOptions();
+			IList<IList<BoundarySegment>> boundarySegments = room.GetBoundarySegments(options);
+			if (boundarySegments != null)
+			{
+				foreach (IList<BoundarySegment> item in boundarySegments)
+				{
+					text += "\nBoundarySegment of the room: ";
+					foreach (BoundarySegment item2 in item)
+					{
+						if (document.GetElement(item2.ElementId) is Wall)
+						{
+							XYZ endPoint = item2.GetCurve().GetEndPoint(0);
+							text = text + "\nCurve start point: " + XYZToString(endPoint);
+							XYZ endPoint2 = item2.GetCurve().GetEndPoint(1);
+							text = text + "\nCurve end point: " + XYZToString(endPoint2);
+							text = text + "\nBoundary element id: " + item2.ElementId.IntegerValue;
+						}
+					}
+				}
+			}
+			TaskDialog.Show("Revit", text);
+		}
+
+		private string XYZToString(XYZ point)
+		{
+			return "(" + Math.Round(point.X, 8) + ", " + Math.Round(point.Y, 8) + ", " + Math.Round(point.Z, 8) + ")";
+		}
+
+		/// <summary>
+		/// Removes in place each vertex lying on the segment between its neighbours, then checks
+		/// the two wrap-around vertices. points_number shrinks accordingly. This needs at least two
+		/// points, and callers are relied on to supply them.
+		/// </summary>
+		private void points_on_line(XYZ[] points, ref int points_number)
+		{
+			for (int i = 0; i < points_number - 2; i++)
+			{
+				if (point_in_segment(points[i + 1], points[i], points[i + 2]))
+				{
+					for (int j = i + 1; j < points_number - 1; j++)
+					{
+						points[j] = points[j + 1];
+					}
+					points_number--;
+					// i is stepped back so the vertex that moved into slot i+1 is tested against
+					// the same neighbours again.
+					i--;
+				}
+			}
+			if (point_in_segment(points[points_number - 1], points[points_number - 2], points[0]))
+			{
+				points_number--;
+			}
+			if (point_in_segment(points[0], points[points_number - 1], points[1]))
+			{
+				// The first vertex is collinear, so the last vertex moves into slot 0 and the
+				// count drops. This keeps the ring order intact without shifting the array.
+				points[0] = points[points_number - 1];
+				points_number--;
+			}
+		}
+
+		private double segment_len(XYZ x, XYZ y)
+		{
+			return Math.Sqrt((x.X - y.X) * (x.X - y.X) + (x.Y - y.Y) * (x.Y - y.Y));
+		}
+
+		/// <summary>
+		/// Drops vertices closer than 1.0 model unit, measured in XY only, to the next vertex,
+		/// including the closing pair.
+		/// </summary>
+		private void point_next_to_point(XYZ[] points, ref int points_number)
+		{
+			double num = 1.0;
+			for (int i = 0; i < points_number - 1; i++)
+			{
+				if (segment_len(points[i], points[i + 1]) < num)
+				{
+					for (int j = i + 1; j < points_number - 1; j++)
+					{
+						points[j] = points[j + 1];
+					}
+					points_number--;
+					i--;
+				}
+			}
+			if (segment_len(points[points_number - 1], points[0]) < num)
+			{
+				points_number--;
+			}
+		}
+
+		private double det(double a, double b, double c, double d)
+		{
+			return a * d - b * c;
+		}
+
+		/// <summary>
+		/// Wraps an index into range 0 to b-1 for the values used here, where a lies between -b and
+		/// 2b-1; it is not a general modulo. Example: module(-1, 6) is 5 and module(6, 6) is 0.
+		/// </summary>
+		private int module(int a, int b)
+		{
+			if (a < 0)
+			{
+				return b + a;
+			}
+			return a % b;
+		}
+
+		/// <summary>
+		/// Recursively cuts a room outline into pieces of at most four corners and writes each one
+		/// as a box. At the first reflex vertex i, the edge arriving at i is extended until it
+		/// meets another vertex or edge inside the room. The outline is then split along that cut,
+		/// the cut is recorded as an internal aperture of type 2, and both halves are recursed on.
+		/// Four points give a box directly; three points give a box whose fourth corner is the
+		/// midpoint of points[1] and points[2]; fewer than three write nothing.
+		/// </summary>
+		private void func_podel(XYZ[] points, int points_number, Room room, ref int aper_num, XYZ[] aper1, XYZ[] aper2, double[] aperZ, int[] apertp, double upper_z2, ref int numITEM, ref int TBox_ID, XmlDocument document, XmlNode subElement19, XYZ[] box1, XYZ[] box2, XYZ[] box3, XYZ[] box4, int[] boxID, int[] TRoom_ID, ref int box_num, ElementId[] boxLevel, ElementId levelId, int TRoomID, string[] apername, int[] aperid)
+		{
+			double num = 1E-05;
+			if (points_number > 4)
+			{
+				for (int i = 0; i < points_number; i++)
+				{
+					double num2 = 0.01;
+					bool flag = false;
+					// A vertex counts as reflex (flag true) when a short probe across its corner,
+					// from 1% along the previous edge to 1% along the next, leaves the polygon;
+					// isSegmentInRoom_Rough only samples 30% to 80% of that probe, so a thin notch
+					// can be missed. Convex vertices are skipped.
+					flag = ((i != 0) ? ((i != points_number - 1) ? (!isSegmentInRoom_Rough(points[i] + num2 * (points[i - 1] - points[i]), points[i] + num2 * (points[i + 1] - points[i]), room, points, points_number)) : (!isSegmentInRoom_Rough(points[points_number - 1] + num2 * (points[points_number - 2] - points[points_number - 1]), points[points_number - 1] + num2 * (points[0] - points[points_number - 1]), room, points, points_number))) : (!isSegmentInRoom_Rough(points[0] + num2 * (points[points_number - 1] - points[0]), points[0] + num2 * (points[1] - points[0]), room, points, points_number)));
+					if (!flag)
+					{
+						continue;
+					}
+					bool flag2 = false;
+					bool flag3 = false;
+					int num3 = 0;
+					int num4 = 0;
+					int num5 = 0;
+					XYZ xYZ = new XYZ(0.0, 0.0, 0.0);
+					for (int num6 = 0; num6 < points_number; num6++)
+					{
+						if (num6 == i || num6 == module(i + 1, points_number) || num6 == module(i - 1, points_number))
+						{
+							continue;
+						}
+						bool flag4 = false;
+						// Edges are treated as parallel when both are horizontal within num, or
+						// when their dX/dY ratios differ by less than num squared. Both edges are
+						// expressed as dX/dY so that vertical edges never divide by zero here.
+						if (Math.Abs(points[module(i - 1, points_number)].Y - points[i].Y) < num)
+						{
+							if (Math.Abs(points[module(num6 - 1, points_number)].Y - points[num6].Y) < num)
+							{
+								flag4 = true;
+							}
+						}
+						else if (Math.Abs(points[module(num6 - 1, points_number)].Y - points[num6].Y) > num && Math.Abs((points[module(i - 1, points_number)].X - points[i].X) / (points[module(i - 1, points_number)].Y - points[i].Y) - (points[module(num6 - 1, points_number)].X - points[num6].X) / (points[module(num6 - 1, points_number)].Y - points[num6].Y)) < num * num)
+						{
+							flag4 = true;
+						}
+						if (flag4)
+						{
+							flag4 = false;
+							// A parallel edge only matters if it lies on the same line as the edge
+							// into i, checked by testing collinearity of points[i-1], points[i]
+							// and points[num6]. Parallel edges that are not collinear are skipped,
+							// because a line extension can never reach them.
+							if (Math.Abs(points[module(i - 1, points_number)].Y - points[i].Y) < num)
+							{
+								if (Math.Abs(points[module(i - 1, points_number)].Y - points[num6].Y) < num)
+								{
+									flag4 = true;
+								}
+							}
+							else if (Math.Abs(points[module(i - 1, points_number)].Y - points[num6].Y) > num && Math.Abs((points[module(i - 1, points_number)].X - points[i].X) / (points[module(i - 1, points_number)].Y - points[i].Y) - (points[module(i - 1, points_number)].X - points[num6].X) / (points[module(i - 1, points_number)].Y - points[num6].Y)) < num * num)
+							{
+								flag4 = true;
+							}
+							if (!flag4)
+							{
+								continue;
+							}
+							if (isSegmentInRoom(points[i], points[module(num6 - 1, points_number)], room, points, points_number))
+							{
+								if (isSegmentInRoom(points[i], points[num6], room, points, points_number))
+								{
+									if (point_in_segment(points[num6], points[i], points[module(num6 - 1, points_number)]))
+									{
+										flag2 = true;
+										num3 = num6;
+										break;
+									}
+									flag2 = true;
+									num3 = module(num6 - 1, points_number);
+									break;
+								}
+								flag2 = true;
+								num3 = module(num6 - 1, points_number);
+								break;
+							}
+							if (isSegmentInRoom(points[i], points[num6], room, points, points_number))
+							{
+								flag2 = true;
+								num3 = num6;
+								break;
+							}
+							continue;
+						}
+						// Each line is written as a*x + b*y + c = 0 through its two endpoints and
+						// intersected by Cramer's rule. Example: a line through (0,0) and (0,2)
+						// and a line through (1,1) and (3,1) meet at (0,1). The Z of the result is
+						// taken from points[i], so the cut stays at this room's floor height.
+						double a = points[module(i - 1, points_number)].Y - points[i].Y;
+						double b = points[i].X - points[module(i - 1, points_number)].X;
+						double c = (0.0 - a) * points[module(i - 1, points_number)].X - b * points[module(i - 1, points_number)].Y;
+						double a2 = points[module(num6 - 1, points_number)].Y - points[num6].Y;
+						double b2 = points[num6].X - points[module(num6 - 1, points_number)].X;
+						double c2 = (0.0 - a2) * points[module(num6 - 1, points_number)].X - b2 * points[module(num6 - 1, points_number)].Y;
+						double num8 = det(a, b, a2, b2);
+						xYZ = new XYZ((0.0 - det(c, b, c2, b2)) / num8, (0.0 - det(a, c, a2, c2)) / num8, points[i].Z);
+						if (isSegmentInRoom(points[i], xYZ, room, points, points_number))
+						{
+							bool flag5 = false;
+							// The cut from points[i] to xYZ is rejected if any other vertex lies
+							// on it. In that case a shorter cut to that vertex is expected to turn
+							// up through the collinear branch.
+							for (int j = 0; j < points_number; j++)
+							{
+								if (j != i && j != module(num6 - 1, points_number) && j != num6 && point_in_segment(points[j], points[i], xYZ))
+								{
+									flag5 = true;
+									break;
+								}
+							}
+							if (!flag5 && point_in_segment(xYZ, points[module(num6 - 1, points_number)], points[num6]))
+							{
+								// If the intersection lands within num of an existing vertex, that
+								// vertex is used as the cut end (flag2), so no near-duplicate
+								// point is inserted into the outline.
+								if (Math.Abs(points[module(num6 - 1, points_number)].X - xYZ.X) < num && Math.Abs(points[module(num6 - 1, points_number)].Y - xYZ.Y) < num)
+								{
+									flag2 = true;
+									num3 = module(num6 - 1, points_number);
+									break;
+								}
+								if (Math.Abs(points[num6].X - xYZ.X) < num && Math.Abs(points[num6].Y - xYZ.Y) < num)
+								{
+									flag2 = true;
+									num3 = num6;
+									break;
+								}
+								// A cut ending in the middle of an edge (flag3) adds xYZ as a new
+								// corner to both halves. num4 and num5 keep the endpoints of the
+								// edge that was hit.
+								flag3 = true;
+								num4 = module(num6 - 1, points_number);
+								num5 = num6;
+								break;
+							}
+						}
+					}
+					if (flag2)
+					{
+						aper1[aper_num] = points[i];
+						aper2[aper_num] = points[num3];
+						aperZ[aper_num] = upper_z2;
+						apertp[aper_num] = 2;
+						aper_num++;
+						// The forward half runs from i to num3 and the backward half runs from i
+						// back to num3, both inclusive, which is why each count has +1. Example:
+						// with 6 points, i = 1 and num3 = 4, the halves are 1,2,3,4 and 1,0,5,4,
+						// so 4 points each.
+						int num9 = module(num3 - i, points_number) + 1;
+						XYZ[] array = new XYZ[num9];
+						for (int k = 0; k < num9; k++)
+						{
+							array[k] = points[module(i + k, points_number)];
+						}
+						int num10 = module(i - num3, points_number) + 1;
+						XYZ[] array2 = new XYZ[num10];
+						for (int l = 0; l < num10; l++)
+						{
+							array2[l] = points[module(i - l, points_number)];
+						}
+						// Joining two pieces along a cut can leave straight-through vertices, and
+						// these are removed before recursion so that rectangles reach the
+						// four-point case.
+						points_on_line(array, ref num9);
+						points_on_line(array2, ref num10);
+						func_podel(array, num9, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z2, ref numITEM, ref TBox_ID, document, subElement19, box1, box2, box3, box4, boxID, TRoom_ID, ref box_num, boxLevel, levelId, TRoomID, apername, aperid);
+						func_podel(array2, num10, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z2, ref numITEM, ref TBox_ID, document, subElement19, box1, box2, box3, box4, boxID, TRoom_ID, ref box_num, boxLevel, levelId, TRoomID, apername, aperid);
+						// Only one cut is made per call; the recursion handles the rest of the
+						// reflex vertices.
+						break;
+					}
+					// No usable cut was found for this reflex vertex, so the method returns and
+					// nothing is emitted for this outline.
+					if (!flag3)
+					{
+						return;
+					}
+					// If the new cut's end falls strictly inside an earlier cut, that earlier cut
+					// is split at xYZ. This keeps every aperture lying on a single box edge, which
+					// the box lookup at export needs in order to find both boxes.
+					for (int m = 0; m < aper_num; m++)
+					{
+						if (point_in_segment(xYZ, aper1[m], aper2[m]) && !point_equals_point(xYZ, aper1[m]) && !point_equals_point(xYZ, aper2[m]))
+						{
+							divide_aper_in_two(ref aper_num, aper1, aper2, aperZ, apertp, aper1[m], aper2[m], xYZ, upper_z2, apername, aperid);
+							break;
+						}
+					}
+					aper1[aper_num] = points[i];
+					aper2[aper_num] = xYZ;
+					aperZ[aper_num] = upper_z2;
+					apertp[aper_num] = 2;
+					aper_num++;
+					int num11 = module(num5 - i, points_number) + 1;
+					XYZ[] array3 = new XYZ[num11];
+					for (int n = 0; n < num11 - 1; n++)
+					{
+						array3[n] = points[module(i + n, points_number)];
+					}
+					array3[num11 - 1] = xYZ;
+					int num12 = module(i - num4, points_number) + 1;
+					XYZ[] array4 = new XYZ[num12];
+					for (int num13 = 0; num13 < num12 - 1; num13++)
+					{
+						array4[num13] = points[module(i - num13, points_number)];
+					}
+					array4[num12 - 1] = xYZ;
+					points_on_line(array3, ref num11);
+					points_on_line(array4, ref num12);
+					func_podel(array3, num11, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z2, ref numITEM, ref TBox_ID, document, subElement19, box1, box2, box3, box4, boxID, TRoom_ID, ref box_num, boxLevel, levelId, TRoomID, apername, aperid);
+					func_podel(array4, num12, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z2, ref numITEM, ref TBox_ID, document, subElement19, box1, box2, box3, box4, boxID, TRoom_ID, ref box_num, boxLevel, levelId, TRoomID, apername, aperid);
+					break;
+				}
+				return;
+			}
+			if (points_number == 4)
+			{
+				createITEM(ref numITEM, ref TBox_ID, points[0], points[1], points[2], points[3], upper_z2, document, subElement19, box1, box2, box3, box4, boxID, TRoom_ID, ref box_num, boxLevel, levelId, TRoomID);
+			}
+			else if (points_number == 3)
+			{
+				createITEM(ref numITEM, ref TBox_ID, points[0], points[1], (points[1] + points[2]) / 2.0, points[2], upper_z2, document, subElement19, box1, box2, box3, box4, boxID, TRoom_ID, ref box_num, boxLevel, levelId, TRoomID);
+			}
+		}
+
+		private bool point_equals_point(XYZ p1, XYZ p2)
+		{
+			double num = 1E-05;
+			if (Math.Abs(p1.X - p2.X) < num && Math.Abs(p1.Y - p2.Y) < num && Math.Abs(p1.Z - p2.Z) < num)
+			{
+				return true;
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// Splits the stored aperture A–B at D into A–D and D–B, keeping the arrays packed: later
+		/// entries shift down one slot, one piece takes the freed last slot and the other is
+		/// appended. If A–B is not stored, the method instead splits the first aperture that has D
+		/// strictly inside it at the same height (within 0.0001), copying its height, type, name
+		/// and id to both pieces. The caller must leave room for one more entry.
+		/// </summary>
+		private void divide_aper_in_two(ref int aper_num, XYZ[] aper1, XYZ[] aper2, double[] aperZ, int[] apertp, XYZ A, XYZ B, XYZ D, double upper_z2, string[] apername, int[] aperid)
+		{
+			int num = aper_num;
+			bool flag = false;
+			for (int i = 0; i < num; i++)
+			{
+				if (!(point_equals_point(A, aper1[i]) && point_equals_point(B, aper2[i])) && !(point_equals_point(B, aper1[i]) && point_equals_point(A, aper2[i])))
+				{
+					continue;
+				}
+				for (int j = i; j < num - 1; j++)
+				{
+					aper1[j] = aper1[j + 1];
+					aper2[j] = aper2[j + 1];
+					aperZ[j] = aperZ[j + 1];
+					apertp[j] = apertp[j + 1];
+					apername[j] = apername[j + 1];
+					aperid[j] = aperid[j + 1];
+				}
+				aper1[aper_num - 1] = A;
+				aper2[aper_num - 1] = D;
+				aperZ[aper_num - 1] = upper_z2;
+				apertp[aper_num - 1] = 2;
+				aper1[aper_num] = D;
+				aper2[aper_num] = B;
+				aperZ[aper_num] = upper_z2;
+				apertp[aper_num] = 2;
+				aper_num++;
+				flag = true;
+				break;
+			}
+			if (flag)
+			{
+				return;
+			}
+			for (int k = 0; k < num; k++)
+			{
+				if (!point_equals_point(D, aper1[k]) && !point_equals_point(D, aper2[k]) && point_in_segment(D, aper1[k], aper2[k]) && Math.Abs(D.Z - aper1[k].Z) < 0.0001)
+				{
+					XYZ xYZ = aper1[k];
+					XYZ xYZ2 = aper2[k];
+					double num2 = aperZ[k];
+					int num3 = apertp[k];
+					string text = apername[k];
+					int num4 = aperid[k];
+					for (int l = k; l < num - 1; l++)
+					{
+						aper1[l] = aper1[l + 1];
+						aper2[l] = aper2[l + 1];
+						aperZ[l] = aperZ[l + 1];
+						apertp[l] = apertp[l + 1];
+						apername[l] = apername[l + 1];
+						aperid[l] = aperid[l + 1];
+					}
+					aper1[aper_num - 1] = xYZ;
+					aper2[aper_num - 1] = D;
+					aperZ[aper_num - 1] = num2;
+					apertp[aper_num - 1] = num3;
+					apername[aper_num - 1] = text;
+					aperid[aper_num - 1] = num4;
+					aper1[aper_num] = D;
+					aper2[aper_num] = xYZ2;
+					aperZ[aper_num] = num2;
+					apertp[aper_num] = num3;
+					apername[aper_num] = text;
+					aperid[aper_num] = num4;
+					aper_num++;
+					break;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Tests whether t lies on segment p1–p2 in plan only. The line equation is not normalised,
+		/// so the 1e-5 tolerance scales with segment length; point_in_box then bounds t to the
+		/// segment's extent.
+		/// </summary>
+		private bool point_in_segment(XYZ t, XYZ p1, XYZ p2)
+		{
+			double num = 1E-05;
+			double num2 = p2.Y - p1.Y;
+			double num3 = p1.X - p2.X;
+			double num4 = (0.0 - num2) * p1.X - num3 * p1.Y;
+			if (Math.Abs(num2 * t.X + num3 * t.Y + num4) > num)
+			{
+				return false;
+			}
+			return point_in_box(t, p1, p2);
+		}
+
+		private bool point_in_box(XYZ t, XYZ p1, XYZ p2)
+		{
+			double num = 1E-05;
+			if (Math.Abs(t.X - Math.Min(p1.X, p2.X)) <= num || Math.Min(p1.X, p2.X) <= t.X)
+			{
+				if (Math.Abs(Math.Max(p1.X, p2.X) - t.X) <= num || Math.Max(p1.X, p2.X) >= t.X)
+				{
+					if (Math.Abs(t.Y - Math.Min(p1.Y, p2.Y)) <= num || Math.Min(p1.Y, p2.Y) <= t.Y)
+					{
+						return Math.Abs(Math.Max(p1.Y, p2.Y) - t.Y) <= num || Math.Max(p1.Y, p2.Y) >= t.Y;
+					}
+					return false;
+				}
+				return false;
+			}
+			return false;
+		}
+
+		private bool segment_on_box(XYZ p1, XYZ p2, XYZ b1, XYZ b2, XYZ b3, XYZ b4)
+		{
+			return (point_in_segment(p1, b1, b2) && point_in_segment(p2, b1, b2)) || (point_in_segment(p1, b2, b3) && point_in_segment(p2, b2, b3)) || (point_in_segment(p1, b3, b4) && point_in_segment(p2, b3, b4)) || (point_in_segment(p1, b4, b1) && point_in_segment(p2, b4, b1));
+		}
+
+		/// <summary>
+		/// Tests, in either direction, whether an aperture with these end points already exists, so
+		/// a door shared by two boxes is added only once.
+		/// </summary>
+		private bool aperture_exists(XYZ p1, XYZ p2, XYZ[] aper1, XYZ[] aper2, int aper_num)
+		{
+			for (int i = 0; i < aper_num; i++)
+			{
+				if ((point_equals_point(p1, aper1[i]) && point_equals_point(p2, aper2[i])) || (point_equals_point(p1, aper2[i]) && point_equals_point(p2, aper1[i])))
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// Samples 1023 interior points at i/1024 along the segment, excluding both ends, so a
+		/// segment counts as inside even when its endpoints sit on the outline. The whole loop
+		/// always runs, with no early exit.
+		/// </summary>
+		private bool isSegmentInRoom(XYZ p1, XYZ p2, Room room, XYZ[] points, int point_num)
+		{
+			bool result = true;
+			for (int i = 0; i < 1023; i++)
+			{
+				if (!point_in_polygon(p1 + (p2 - p1) * ((double)(i + 1) / 1024.0), points, point_num))
+				{
+					result = false;
+				}
+			}
+			return result;
+		}
+
+		private bool isSegmentInRoom_Rough(XYZ p1, XYZ p2, Room room, XYZ[] points, int point_num)
+		{
+			bool result = true;
+			for (int i = 2; i < 8; i++)
+			{
+				if (!point_in_polygon(p1 + (p2 - p1) * ((double)(i + 1) / 10.0), points, point_num))
+				{
+					result = false;
+				}
+			}
+			return result;
+		}
+
+		private bool point_in_polygon(XYZ point, XYZ[] points, int point_num)
+		{
+			double[] array = new double[point_num];
+			double[] array2 = new double[point_num];
+			for (int i = 0; i < point_num; i++)
+			{
+				array[i] = points[i].X;
+				array2[i] = points[i].Y;
+			}
+			return point_in_polygon2(point_num, array, array2, point.X, point.Y);
+		}
+
+		/// <summary>
+		/// Even-odd ray crossing test. The 1e-7 shift on the Y comparison and on X puts points
+		/// lying on an edge or vertex inside, which the cut search depends on, since cuts run along
+		/// the outline. A horizontal edge never divides by zero, because the first condition fails
+		/// for it.
+		/// </summary>
+		private bool point_in_polygon2(int nvert, double[] vertx, double[] verty, double testx, double testy)
+		{
+			double num = 1E-07;
+			bool result = false;
+			int num2 = 0;
+			int num3 = nvert - 1;
+			while (num2 < nvert)
+			{
+				if (verty[num2] >= testy - num != verty[num3] >= testy - num && testx <= (vertx[num3] - vertx[num2]) * (testy - verty[num2]) / (verty[num3] - verty[num2]) + vertx[num2] + num)
+				{
+					result = !result;
+				}
+				num3 = num2++;
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Appends one box named ITEM&lt;n&gt; under the room GEOM and records its four plan
+		/// corners, level, TBox_ID and room id at slot box_num. Aperture matching later searches
+		/// those arrays. Corners are divided by Morphk on output; for example, 32.8 becomes 10.
+		/// DOWNXYZ keeps each corner's own Z and UPXYZ uses z for all four. Commas are replaced
+		/// with dots so that decimal-comma cultures still write dot decimals.
+		/// </summary>
+		private void createITEM(ref int numITEM, ref int TBox_ID, XYZ p1, XYZ p2, XYZ p3, XYZ p4, double z, XmlDocument document, XmlNode subElement19, XYZ[] box1, XYZ[] box2, XYZ[] box3, XYZ[] box4, int[] boxID, int[] TRoom_ID, ref int box_num, ElementId[] boxLevel, ElementId levelId, int TRoomID)
+		{
+			numITEM++;
+			XmlNode xmlNode = document.CreateElement("ITEM" + numITEM);
+			subElement19.AppendChild(xmlNode);
+			XmlNode xmlNode2 = document.CreateElement("CLASSNAME");
+			xmlNode2.InnerText = "THexagedron";
+			xmlNode.AppendChild(xmlNode2);
+			TBox_ID++;
+			XmlNode xmlNode3 = document.CreateElement("ID");
+			xmlNode3.InnerText = TBox_ID.ToString();
+			xmlNode.AppendChild(xmlNode3);
+			box1[box_num] = p1;
+			box2[box_num] = p2;
+			box3[box_num] = p3;
+			box4[box_num] = p4;
+			boxLevel[box_num] = levelId;
+			boxID[box_num] = TBox_ID;
+			TRoom_ID[box_num] = TRoomID;
+			box_num++;
+			XmlNode xmlNode4 = document.CreateElement("TP");
+			xmlNode4.InnerText = "0";
+			xmlNode.AppendChild(xmlNode4);
+			XmlNode xmlNode5 = document.CreateElement("NAME");
+			xmlNode5.InnerText = "Блок_" + TBox_ID;
+			xmlNode.AppendChild(xmlNode5);
+			p1 /= Morphk;
+			p2 /= Morphk;
+			p3 /= Morphk;
+			p4 /= Morphk;
+			XmlNode xmlNode6 = document.CreateElement("DOWNXYZ");
+			string text = "";
+			text = text + Math.Round(p1.X, 8) + " " + Math.Round(p1.Y, 8) + " " + Math.Round(p1.Z, 8);
+			text = text + " " + Math.Round(p2.X, 8) + " " + Math.Round(p2.Y, 8) + " " + Math.Round(p2.Z, 8);
+			text = text + " " + Math.Round(p3.X, 8) + " " + Math.Round(p3.Y, 8) + " " + Math.Round(p3.Z, 8);
+			text = text + " " + Math.Round(p4.X, 8) + " " + Math.Round(p4.Y, 8) + " " + Math.Round(p4.Z, 8);
+			xmlNode6.InnerText = text.Replace(",", ".");
+			xmlNode.AppendChild(xmlNode6);
+			XmlNode xmlNode7 = document.CreateElement("UPXYZ");
+			string text2 = "";
+			text2 = text2 + Math.Round(p1.X, 8) + " " + Math.Round(p1.Y, 8) + " " + Math.Round(z / Morphk, 8);
+			text2 = text2 + " " + Math.Round(p2.X, 8) + " " + Math.Round(p2.Y, 8) + " " + Math.Round(z / Morphk, 8);
+			text2 = text2 + " " + Math.Round(p3.X, 8) + " " + Math.Round(p3.Y, 8) + " " + Math.Round(z / Morphk, 8);
+			text2 = text2 + " " + Math.Round(p4.X, 8) + " " + Math.Round(p4.Y, 8) + " " + Math.Round(z / Morphk, 8);
+			xmlNode7.InnerText = text2.Replace(",", ".");
+			xmlNode.AppendChild(xmlNode7);
+		}
+
+		private void copy_points(XYZ[] points_source, XYZ[] points_dist, ref int points_source_number, ref int points_dist_number)
+		{
+			for (int i = 0; i < points_source_number; i++)
+			{
+				points_dist[i] = points_source[i];
+			}
+			points_dist_number = points_source_number;
+		}
+
+		/// <summary>
+		/// Rotates the ring right by d, where d must be between 0 and points_number. Example: with
+		/// d = 1, [a,b,c] becomes [c,a,b].
+		/// </summary>
+		private void roll_points(XYZ[] points, int points_number, int d)
+		{
+			XYZ[] array = new XYZ[points_number];
+			int points_dist_number = points_number;
+			for (int i = 0; i < d; i++)
+			{
+				array[i] = points[points_number - d + i];
+			}
+			for (int j = d; j < points_number; j++)
+			{
+				array[j] = points[j - d];
+			}
+			copy_points(array, points, ref points_number, ref points_dist_number);
+		}
+
+		/// <summary>
+		/// Writes the whole export. The target file is recreated with an empty BUILDING root and
+		/// reloaded, then each selected level is appended as a floor with its rooms, boxes and
+		/// apertures. TBox_ID is shared by boxes and apertures, so the IDs are unique across the
+		/// file. The box arrays live for the whole export because apertures are matched against
+		/// them per level.
+		/// </summary>
+		private void createXML(string pathToXml, Document document2)
+		{
+			if (File.Exists(pathToXml))
+			{
+				File.Delete(pathToXml);
+			}
+			if (!File.Exists(pathToXml))
+			{
+				XmlTextWriter xmlTextWriter = new XmlTextWriter(pathToXml, Encoding.UTF8);
+				xmlTextWriter.WriteStartDocument();
+				xmlTextWriter.WriteStartElement("BUILDING");
+				xmlTextWriter.WriteEndElement();
+				xmlTextWriter.Close();
+			}
+			XmlDocument xmlDocument = new XmlDocument();
+			xmlDocument.Load(pathToXml);
+			XmlNode xmlNode = xmlDocument.CreateElement("ROOT");
+			xmlDocument.DocumentElement.AppendChild(xmlNode);
+			XYZ[] box1 = new XYZ[1000000];
+			XYZ[] box2 = new XYZ[1000000];
+			XYZ[] box3 = new XYZ[1000000];
+			XYZ[] box4 = new XYZ[1000000];
+			int[] boxID = new int[1000000];
+			int[] boxRoomID = new int[1000000];
+			ElementId[] boxLevel = new ElementId[1000000];
+			int box_num = 0;
+			int TBox_ID = 0;
+			XmlNode xmlNode2 = xmlDocument.CreateElement("BUILDING");
+			xmlNode.AppendChild(xmlNode2);
+			XmlNode xmlNode3 = xmlDocument.CreateElement("CLASSNAME");
+			xmlNode3.InnerText = "TBuilding";
+			xmlNode2.AppendChild(xmlNode3);
+			XmlNode xmlNode4 = xmlDocument.CreateElement("ID");
+			xmlNode4.InnerText = "4";
+			xmlNode2.AppendChild(xmlNode4);
+			XmlNode xmlNode5 = xmlDocument.CreateElement("TP");
+			xmlNode5.InnerText = "4";
+			xmlNode2.AppendChild(xmlNode5);
+			XmlNode xmlNode6 = xmlDocument.CreateElement("NAME");
+			xmlNode6.InnerText = "Здание";
+			xmlNode2.AppendChild(xmlNode6);
+			XmlNode xmlNode7 = xmlDocument.CreateElement("FLOORLIST");
+			xmlNode2.AppendChild(xmlNode7);
+			form = new Form();
+			form.Size = new Size(344, 480);
+			form.Text = "Converting Data";
+			CheckedListBox checkedListBox = new CheckedListBox();
+			checkedListBox.Location = new Point(10, 25);
+			checkedListBox.TabIndex = 0;
+			checkedListBox.Size = new Size(306, 379);
+			checkedListBox.Parent = form;
+			Label label = new Label();
+			label.AutoSize = true;
+			label.Location = new Point(9, 9);
+			label.Name = "label1";
+			label.Size = new Size(121, 13);
+			label.TabIndex = 2;
+			label.Text = "Select levels to convert:";
+			label.Parent = form;
+			Button button = new Button();
+			button.Location = new Point(126, 410);
+			button.TabIndex = 1;
+			button.Text = "OK";
+			button.Size = new Size(75, 23);
+			button.Parent = form;
+			button.Click += new EventHandler(button1_Click);
+			int levelCount = 0;
+			FilteredElementCollector levelCollector = new FilteredElementCollector(document2);
+			levelCollector.OfClass(typeof(Level));
+			foreach (Element item in levelCollector.ToElements())
+			{
+				Level listLevel = item as Level;
+				if (listLevel != null)
+				{
+					levelCount++;
+					checkedListBox.Items.Add(listLevel.Name, CheckState.Checked);
+				}
+			}
+			// This modal dialog blocks until it is closed, either by OK or by the window button.
+			// Levels are then filtered by name, so two levels with the same name are selected or
+			// skipped together.
+			form.ShowDialog();
+			StringBuilder stringBuilder = new StringBuilder();
+			int floorNumber = 0;
+			FilteredElementCollector floorCollector = new FilteredElementCollector(document2);
+			floorCollector.OfClass(typeof(Level));
+			foreach (Element item2 in floorCollector.ToElements())
+			{
+				Level level = item2 as Level;
+				if (level == null || !checkedListBox.CheckedItems.Contains(level.Name))
+				{
+					continue;
+				}
+				stringBuilder.Append("\nLevel Name: " + level.Name);
+				XmlNode xmlNode8 = xmlDocument.CreateElement("ITEM" + floorNumber);
+				xmlNode7.AppendChild(xmlNode8);
+				XmlNode xmlNode9 = xmlDocument.CreateElement("CLASSNAME");
+				xmlNode9.InnerText = "TFloor";
+				xmlNode8.AppendChild(xmlNode9);
+				XmlNode xmlNode10 = xmlDocument.CreateElement("ID");
+				xmlNode10.InnerText = level.Id.ToString();
+				xmlNode8.AppendChild(xmlNode10);
+				XmlNode xmlNode11 = xmlDocument.CreateElement("TP");
+				xmlNode11.InnerText = "0";
+				xmlNode8.AppendChild(xmlNode11);
+				XmlNode xmlNode12 = xmlDocument.CreateElement("NAME");
+				xmlNode12.InnerText = level.Name;
+				xmlNode8.AppendChild(xmlNode12);
+				floorNumber++;
+				XmlNode xmlNode13 = xmlDocument.CreateElement("NUMBER");
+				xmlNode13.InnerText = floorNumber.ToString();
+				xmlNode8.AppendChild(xmlNode13);
+				XmlNode xmlNode14 = xmlDocument.CreateElement("ROOMLIST");
+				xmlNode8.AppendChild(xmlNode14);
+				int roomNumber = 0;
+				// Aperture arrays are reset for each level, so aperture indices and the exported
+				// APERTURELIST are per floor.
+				XYZ[] aper1 = new XYZ[10000000];
+				XYZ[] aper2 = new XYZ[10000000];
+				double[] aperZ = new double[10000000];
+				int[] apertp = new int[10000000];
+				string[] apername = new string[10000000];
+				int[] aperid = new int[10000000];
+				int aper_num = 0;
+				FilteredElementCollector roomCollector = new FilteredElementCollector(document2);
+				roomCollector.OfCategory(BuiltInCategory.OST_Rooms);
+				Room room = null;
+				double minZ = 1000000.0;
+				foreach (Element item3 in roomCollector)
+				{
+					room = item3 as Room;
+					if (room.LevelId != level.Id)
+					{
+						continue;
+					}
+					int segmentCount = 0;
+					IList<IList<BoundarySegment>> boundarySegments = room.GetBoundarySegments(new SpatialElementBoundaryOptions());
+					if (boundarySegments != null)
+					{
+						foreach (IList<BoundarySegment> item4 in boundarySegments)
+						{
+							foreach (BoundarySegment item5 in item4)
+							{
+								Element boundaryElement = document2.GetElement(item5.ElementId);
+								// Both branches reserve two slots per boundary segment, which is
+								// the most the ring assembly below can store.
+								if (!(boundaryElement is ModelLine))
+								{
+									segmentCount++;
+									segmentCount++;
+								}
+								else if (boundaryElement is ModelLine)
+								{
+									segmentCount++;
+									segmentCount++;
+								}
+							}
+						}
+					}
+					if (segmentCount <= 0)
+					{
+						continue;
+					}
+					XmlNode xmlNode15 = xmlDocument.CreateElement("ITEM" + roomNumber);
+					xmlNode14.AppendChild(xmlNode15);
+					roomNumber++;
+					XmlNode xmlNode16 = xmlDocument.CreateElement("CLASSNAME");
+					xmlNode16.InnerText = "TRoom";
+					xmlNode15.AppendChild(xmlNode16);
+					XmlNode xmlNode17 = xmlDocument.CreateElement("ID");
+					xmlNode17.InnerText = room.Id.ToString();
+					xmlNode15.AppendChild(xmlNode17);
+					XmlNode xmlNode18 = xmlDocument.CreateElement("TP");
+					xmlNode18.InnerText = "0";
+					xmlNode15.AppendChild(xmlNode18);
+					XmlNode xmlNode19 = xmlDocument.CreateElement("NAME");
+					xmlNode19.InnerText = room.Name;
+					xmlNode15.AppendChild(xmlNode19);
+					XmlNode xmlNode20 = xmlDocument.CreateElement("GEOM");
+					xmlNode15.AppendChild(xmlNode20);
+					XYZ[] points = new XYZ[segmentCount];
+					int points_number = 0;
+					int points_number2 = 0;
+					if (boundarySegments != null)
+					{
+						foreach (IList<BoundarySegment> item6 in boundarySegments)
+						{
+							foreach (BoundarySegment item7 in item6)
+							{
+								document2.GetElement(item7.ElementId);
+								XYZ endPoint = item7.GetCurve().GetEndPoint(0);
+								XYZ endPoint2 = item7.GetCurve().GetEndPoint(1);
+								// Builds one point ring from segments that may come in any order.
+								// An endpoint already in the ring gets the other endpoint inserted
+								// next to it, unless that neighbour is already present. Segments
+								// touching nothing are appended as a new pair.
+								if (points_number2 == 0)
+								{
+									points[points_number2] = endPoint;
+									points_number2++;
+									points[points_number2] = endPoint2;
+									points_number2++;
+									continue;
+								}
+								bool flag = false;
+								for (int j = 0; j < points_number2; j++)
+								{
+									if (!point_equals_point(points[j], endPoint))
+									{
+										continue;
+									}
+									flag = true;
+									if (j + 1 < points_number2 && j - 1 > -1 && (point_equals_point(points[j + 1], endPoint2) || point_equals_point(points[j - 1], endPoint2)))
+									{
+										break;
+									}
+									if (j < points_number2 - 1)
+									{
+										for (int k = points_number2; k > j + 1; k--)
+										{
+											points[k] = points[k - 1];
+										}
+										points[j + 1] = endPoint2;
+										points_number2++;
+									}
+									else
+									{
+										points[points_number2] = endPoint2;
+										points_number2++;
+									}
+									break;
+								}
+								if (!flag)
+								{
+									for (int j = 0; j < points_number2; j++)
+									{
+										if (!point_equals_point(points[j], endPoint2))
+										{
+											continue;
+										}
+										flag = true;
+										if (j + 1 < points_number2 && j - 1 > -1 && (point_equals_point(points[j + 1], endPoint) || point_equals_point(points[j - 1], endPoint)))
+										{
+											break;
+										}
+										if (j < points_number2 - 1)
+										{
+											for (int k = points_number2; k > j + 1; k--)
+											{
+												points[k] = points[k - 1];
+											}
+											points[j + 1] = endPoint;
+											points_number2++;
+										}
+										else
+										{
+											points[points_number2] = endPoint;
+											points_number2++;
+										}
+										break;
+									}
+								}
+								if (!flag)
+								{
+									points[points_number2] = endPoint;
+									points_number2++;
+									points[points_number2] = endPoint2;
+									points_number2++;
+								}
+							}
+						}
+					}
+					// The closing point repeats the first, so it is dropped to leave an open ring.
+					if (point_equals_point(points[points_number2 - 1], points[0]))
+					{
+						points_number2--;
+					}
+					points_number = points_number2;
+					for (int j = 0; j < points_number; j++)
+					{
+						if (points[j].Z < minZ)
+						{
+							minZ = points[j].Z;
+						}
+					}
+					points_on_line(points, ref points_number2);
+					XYZ[] pointsCopy = new XYZ[points_number2];
+					int points_dist_number = points_number2;
+					copy_points(points, pointsCopy, ref points_number2, ref points_dist_number);
+					BoundingBoxXYZ boundingBoxXYZ = room.get_BoundingBox(null);
+					double upper_z = 0.0;
+					if (boundingBoxXYZ != null)
+					{
+						upper_z = boundingBoxXYZ.Max.Z;
+					}
+					// numITEM starts at -1 so the first box is ITEM0 and Count is numITEM + 1.
+					int numITEM = -1;
+					func_podel(points, points_number2, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z, ref numITEM, ref TBox_ID, xmlDocument, xmlNode20, box1, box2, box3, box4, boxID, boxRoomID, ref box_num, boxLevel, level.Id, room.Id.IntegerValue, apername, aperid);
+					boundarySegments = room.GetBoundarySegments(new SpatialElementBoundaryOptions());
+					if (boundarySegments != null)
+					{
+						foreach (IList<BoundarySegment> segmentList in boundarySegments)
+						{
+							foreach (BoundarySegment segment in segmentList)
+							{
+								Wall wall = document2.GetElement(segment.ElementId) as Wall;
+								if (wall == null)
+								{
+									continue;
+								}
+								LocationCurve wallCurve = wall.Location as LocationCurve;
+								double wallWidth = wall.Width;
+								XYZ normal = new XYZ(0.0, 0.0, 1.0);
+								// The wall's location line is offset by half its width to both
+								// faces. Door openings are projected onto each face to get the
+								// room-side and far-side edges of the opening.
+								Curve innerSide = wallCurve.Curve.CreateOffset(wallWidth / 2.0 * -1.0, normal);
+								Curve outerSide = wallCurve.Curve.CreateOffset(wallWidth / 2.0, normal);
+								foreach (ElementId insertId in wall.FindInserts(true, true, true, true))
+								{
+									Element insert = document2.GetElement(insertId);
+									if (insert.LevelId != level.Id)
+									{
+										continue;
+									}
+									if (insert.Category.Name == "Doors" || insert.Category.Name == "Двери")
+									{
+										Parameter doorParameter = (insert as FamilyInstance).Symbol.get_Parameter((BuiltInParameter)(-1001305));
+										double doorParameterValue = -1.0;
+										bool doorHasValue = false;
+										if (doorParameter != null && doorParameter.HasValue)
+										{
+											doorHasValue = true;
+											doorParameterValue = doorParameter.AsDouble();
+										}
+										// A door is skipped only when this type parameter has a
+										// value of 0.01 or less; a missing or empty parameter
+										// still exports the door.
+										if (doorParameter == null || !doorHasValue || doorHasValue && doorParameterValue > 0.01)
+										{
+											BoundingBoxXYZ doorBox = insert.get_BoundingBox(null);
+											XYZ projectedMin = innerSide.Project(doorBox.Min).XYZPoint;
+											XYZ doorStart = new XYZ(projectedMin.X, projectedMin.Y, doorBox.Min.Z);
+											XYZ projectedMax = innerSide.Project(doorBox.Max).XYZPoint;
+											XYZ doorEnd = new XYZ(projectedMax.X, projectedMax.Y, doorBox.Min.Z);
+											// Each end is pulled in by 10% of the opening length,
+											// so a 1.0-long opening keeps its middle 0.8. This
+											// keeps the ends away from box corners, so
+											// segment_on_box matches one box edge.
+											XYZ doorDirection = doorEnd - doorStart;
+											doorStart += doorDirection * 0.1;
+											doorEnd += doorDirection * -0.1;
+											for (int b = 0; b < box_num; b++)
+											{
+												if (boxLevel[b] != level.Id || boxRoomID[b] != room.Id.IntegerValue || !segment_on_box(doorStart, doorEnd, box1[b], box2[b], box3[b], box4[b]))
+												{
+													continue;
+												}
+												if (!aperture_exists(doorStart, doorEnd, aper1, aper2, aper_num))
+												{
+													apername[aper_num] = insert.Name;
+													aperid[aper_num] = insert.Id.IntegerValue;
+													aper1[aper_num] = doorStart;
+													aper2[aper_num] = doorEnd;
+													aperZ[aper_num] = doorBox.Max.Z;
+													apertp[aper_num] = 0;
+													aper_num++;
+												}
+												break;
+											}
+											XYZ innerStart = doorStart;
+											XYZ innerEnd = doorEnd;
+											projectedMin = outerSide.Project(doorBox.Min).XYZPoint;
+											doorStart = new XYZ(projectedMin.X, projectedMin.Y, doorBox.Min.Z);
+											projectedMax = outerSide.Project(doorBox.Max).XYZPoint;
+											doorEnd = new XYZ(projectedMax.X, projectedMax.Y, doorBox.Min.Z);
+											doorDirection = doorEnd - doorStart;
+											doorStart += doorDirection * 0.1;
+											doorEnd += doorDirection * -0.1;
+											// The count is frozen because createITEM below adds
+											// boxes while this loop runs.
+											int boxCount = box_num;
+											for (int b = 0; b < boxCount; b++)
+											{
+												if (boxLevel[b] != level.Id || boxRoomID[b] != room.Id.IntegerValue || !segment_on_box(doorStart, doorEnd, box1[b], box2[b], box3[b], box4[b]))
+												{
+													continue;
+												}
+												if (!aperture_exists(doorStart, doorEnd, aper1, aper2, aper_num))
+												{
+													aper1[aper_num] = doorStart;
+													aper2[aper_num] = doorEnd;
+													aperZ[aper_num] = doorBox.Max.Z;
+													apertp[aper_num] = 2;
+													aper_num++;
+													// Adds a wall-thickness box spanning the inner and
+													// outer opening lines, so the door aperture links
+													// the room's box to this box.
+													createITEM(ref numITEM, ref TBox_ID, doorStart, doorEnd, innerEnd, innerStart, upper_z, xmlDocument, xmlNode20, box1, box2, box3, box4, boxID, boxRoomID, ref box_num, boxLevel, level.Id, room.Id.IntegerValue);
+												}
+												break;
+											}
+										}
+									}
+									if (insert.Category.Name == "Windows" || insert.Category.Name == "Окна")
+									{
+										BoundingBoxXYZ windowBox = insert.get_BoundingBox(null);
+										XYZ windowStart = innerSide.Project(windowBox.Min).XYZPoint;
+										XYZ windowEnd = innerSide.Project(windowBox.Max).XYZPoint;
+										for (int b = 0; b < box_num; b++)
+										{
+											if (boxLevel[b] != level.Id || boxRoomID[b] != room.Id.IntegerValue || !segment_on_box(windowStart, windowEnd, box1[b], box2[b], box3[b], box4[b]))
+											{
+												continue;
+											}
+											// The window's vertical extent is the minimum and
+											// maximum Z over all solid edge endpoints of its
+											// instance geometry. The aperture runs from bottom (on
+											// P1Z) to top (stored as P2Z).
+											double top = -1000000.0;
+											double bottom = 1000000.0;
+											Options options = new Options();
+											foreach (GeometryObject geometryObject in insert.get_Geometry(options))
+											{
+												GeometryInstance geometryInstance = geometryObject as GeometryInstance;
+												if (geometryInstance == null)
+												{
+													continue;
+												}
+												foreach (GeometryObject instanceObject in geometryInstance.GetInstanceGeometry())
+												{
+													Curve curve = instanceObject as Curve;
+													if (curve != null)
+													{
+														curve.GetEndPoint(0);
+														curve.GetEndPoint(1);
+													}
+													Solid solid = instanceObject as Solid;
+													if (solid == null)
+													{
+														continue;
+													}
+													foreach (Edge edge in solid.Edges)
+													{
+														XYZ edgeStart = edge.AsCurve().GetEndPoint(0);
+														if (top < edgeStart.Z)
+														{
+															top = edgeStart.Z;
+														}
+														if (bottom > edgeStart.Z)
+														{
+															bottom = edgeStart.Z;
+														}
+														XYZ edgeEnd = edge.AsCurve().GetEndPoint(1);
+														if (top < edgeEnd.Z)
+														{
+															top = edgeEnd.Z;
+														}
+														if (bottom > edgeEnd.Z)
+														{
+															bottom = edgeEnd.Z;
+														}
+													}
+												}
+											}
+											XYZ apertureStart = new XYZ(windowStart.X, windowStart.Y, bottom);
+											XYZ apertureEnd = new XYZ(windowEnd.X, windowEnd.Y, bottom);
+											apername[aper_num] = insert.Name;
+											aperid[aper_num] = insert.Id.IntegerValue;
+											aper1[aper_num] = apertureStart;
+											aper2[aper_num] = apertureEnd;
+											aperZ[aper_num] = top;
+											apertp[aper_num] = 1;
+											aper_num++;
+											break;
+										}
+									}
+								}
+							}
+						}
+					}
+					XmlNode xmlNode21 = xmlDocument.CreateElement("Count");
+					xmlNode21.InnerText = (numITEM + 1).ToString();
+					xmlNode20.AppendChild(xmlNode21);
+					XmlNode xmlNode22 = xmlDocument.CreateElement("FIRELOAD");
+					xmlNode22.InnerText = "0";
+					xmlNode15.AppendChild(xmlNode22);
+					XmlNode xmlNode23 = xmlDocument.CreateElement("MASS");
+					xmlNode23.InnerText = "0";
+					xmlNode15.AppendChild(xmlNode23);
+					XmlNode xmlNode24 = xmlDocument.CreateElement("CHSIZE");
+					xmlNode24.InnerText = "0";
+					xmlNode15.AppendChild(xmlNode24);
+				}
+				XmlNode xmlNode25 = xmlDocument.CreateElement("Count");
+				xmlNode25.InnerText = roomNumber.ToString();
+				xmlNode14.AppendChild(xmlNode25);
+				XmlNode xmlNode26 = xmlDocument.CreateElement("APERTURELIST");
+				xmlNode8.AppendChild(xmlNode26);
+				int apertureNumber = 0;
+				for (int i = 0; i < aper_num; i++)
+				{
+					XmlNode xmlNode27 = xmlDocument.CreateElement("ITEM" + apertureNumber);
+					xmlNode26.AppendChild(xmlNode27);
+					apertureNumber++;
+					XmlNode xmlNode28 = xmlDocument.CreateElement("CLASSNAME");
+					xmlNode28.InnerText = "TAperture";
+					xmlNode27.AppendChild(xmlNode28);
+					TBox_ID++;
+					XmlNode xmlNode29 = xmlDocument.CreateElement("ID");
+					xmlNode29.InnerText = TBox_ID.ToString();
+					xmlNode27.AppendChild(xmlNode29);
+					int firstBox = 0;
+					int secondBox = 0;
+					for (int j = 0; j < box_num; j++)
+					{
+						// A box matches when both aperture ends lie on one of its edges on this
+						// level. The first match fills BOX1 and any later matches overwrite BOX2.
+						// A box ID of 0 never occurs because TBox_ID is incremented before use.
+						if (boxLevel[j] != level.Id || (!point_in_segment(aper1[i], box1[j], box2[j]) || !point_in_segment(aper2[i], box1[j], box2[j])) && (!point_in_segment(aper1[i], box2[j], box3[j]) || !point_in_segment(aper2[i], box2[j], box3[j])) && (!point_in_segment(aper1[i], box3[j], box4[j]) || !point_in_segment(aper2[i], box3[j], box4[j])) && (!point_in_segment(aper1[i], box4[j], box1[j]) || !point_in_segment(aper2[i], box4[j], box1[j])))
+						{
+							continue;
+						}
+						if (firstBox == 0)
+						{
+							firstBox = boxID[j];
+						}
+						else
+						{
+							secondBox = boxID[j];
+						}
+					}
+					// A door (type 0) that touches fewer than two boxes is re-typed to 3.
+					if ((firstBox == 0 || secondBox == 0) && apertp[i] == 0)
+					{
+						apertp[i] = 3;
+					}
+					XmlNode xmlNode30 = xmlDocument.CreateElement("TP");
+					xmlNode30.InnerText = apertp[i].ToString();
+					xmlNode27.AppendChild(xmlNode30);
+					if (apertp[i] == 2)
+					{
+						XmlNode xmlNode31 = xmlDocument.CreateElement("NAME");
+						xmlNode31.InnerText = "Проем_" + TBox_ID;
+						xmlNode27.AppendChild(xmlNode31);
+					}
+					else
+					{
+						XmlNode xmlNode32 = xmlDocument.CreateElement("NAME");
+						xmlNode32.InnerText = apername[i] + "_" + aperid[i] + "_" + TBox_ID;
+						xmlNode27.AppendChild(xmlNode32);
+					}
+					XmlNode xmlNode33 = xmlDocument.CreateElement("P1X");
+					xmlNode33.InnerText = Math.Round(aper1[i].X / Morphk, 8).ToString().Replace(",", ".");
+					xmlNode27.AppendChild(xmlNode33);
+					XmlNode xmlNode34 = xmlDocument.CreateElement("P1Y");
+					xmlNode34.InnerText = Math.Round(aper1[i].Y / Morphk, 8).ToString().Replace(",", ".");
+					xmlNode27.AppendChild(xmlNode34);
+					XmlNode xmlNode35 = xmlDocument.CreateElement("P1Z");
+					xmlNode35.InnerText = Math.Round(aper1[i].Z / Morphk, 8).ToString().Replace(",", ".");
+					xmlNode27.AppendChild(xmlNode35);
+					XmlNode xmlNode36 = xmlDocument.CreateElement("P2X");
+					xmlNode36.InnerText = Math.Round(aper2[i].X / Morphk, 8).ToString().Replace(",", ".");
+					xmlNode27.AppendChild(xmlNode36);
+					XmlNode xmlNode37 = xmlDocument.CreateElement("P2Y");
+					xmlNode37.InnerText = Math.Round(aper2[i].Y / Morphk, 8).ToString().Replace(",", ".");
+					xmlNode27.AppendChild(xmlNode37);
+					XmlNode xmlNode38 = xmlDocument.CreateElement("P2Z");
+					// P2Z is the aperture's top height from aperZ, not the Z of the second end
+					// point.
+					xmlNode38.InnerText = Math.Round(aperZ[i] / Morphk, 8).ToString().Replace(",", ".");
+					xmlNode27.AppendChild(xmlNode38);
+					XmlNode xmlNode39 = xmlDocument.CreateElement("BOX1");
+					xmlNode39.InnerText = firstBox.ToString();
+					xmlNode27.AppendChild(xmlNode39);
+					XmlNode xmlNode40 = xmlDocument.CreateElement("BOX2");
+					xmlNode40.InnerText = secondBox.ToString();
+					xmlNode27.AppendChild(xmlNode40);
+				}
+				XmlNode xmlNode41 = xmlDocument.CreateElement("Count");
+				xmlNode41.InnerText = aper_num.ToString();
+				xmlNode26.AppendChild(xmlNode41);
+				XmlNode xmlNode42 = xmlDocument.CreateElement("STAIRWAYLIST");
+				xmlNode8.AppendChild(xmlNode42);
+				XmlNode xmlNode43 = xmlDocument.CreateElement("Count");
+				xmlNode43.InnerText = "0";
+				xmlNode42.AppendChild(xmlNode43);
+			}
+			XmlNode xmlNode44 = xmlDocument.CreateElement("Count");
+			xmlNode44.InnerText = floorNumber.ToString();
+			xmlNode7.AppendChild(xmlNode44);
+			XmlNode xmlNode45 = xmlDocument.CreateElement("STAIRWAYLIST");
+			xmlNode2.AppendChild(xmlNode45);
+			XmlNode xmlNode46 = xmlDocument.CreateElement("Count");
+			xmlNode46.InnerText = "0";
+			xmlNode45.AppendChild(xmlNode46);
+			XmlNode xmlNode47 = xmlDocument.CreateElement("Roof");
+			xmlNode2.AppendChild(xmlNode47);
+			XmlNode xmlNode48 = xmlDocument.CreateElement("ID");
+			xmlNode48.InnerText = "-1";
+			xmlNode47.AppendChild(xmlNode48);
+			XmlNode xmlNode49 = xmlDocument.CreateElement("TP");
+			xmlNode49.InnerText = "0";
+			xmlNode47.AppendChild(xmlNode49);
+			XmlNode xmlNode50 = xmlDocument.CreateElement("NAME");
+			xmlNode50.InnerText = "Крыша";
+			xmlNode47.AppendChild(xmlNode50);
+			XmlNode xmlNode51 = xmlDocument.CreateElement("P1X");
+			xmlNode51.InnerText = "0";
+			xmlNode47.AppendChild(xmlNode51);
+			XmlNode xmlNode52 = xmlDocument.CreateElement("P1Y");
+			xmlNode52.InnerText = "0";
+			xmlNode47.AppendChild(xmlNode52);
+			XmlNode xmlNode53 = xmlDocument.CreateElement("P1Z");
+			xmlNode53.InnerText = "0";
+			xmlNode47.AppendChild(xmlNode53);
+			XmlNode xmlNode54 = xmlDocument.CreateElement("P2X");
+			xmlNode54.InnerText = "0";
+			xmlNode47.AppendChild(xmlNode54);
+			XmlNode xmlNode55 = xmlDocument.CreateElement("P2Y");
+			xmlNode55.InnerText = "0";
+			xmlNode47.AppendChild(xmlNode55);
+			XmlNode xmlNode56 = xmlDocument.CreateElement("P2Z");
+			xmlNode56.InnerText = "0";
+			xmlNode47.AppendChild(xmlNode56);
+			xmlDocument.Save(pathToXml);
+		}
+	}
+}
