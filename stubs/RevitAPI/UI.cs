@@ -10,8 +10,7 @@ namespace Autodesk.Revit.UI
 	public enum Result
 	{
 		Failed,
-		Succeeded,
-		Cancelled
+		Succeeded
 	}
 
 	public interface IExternalCommand
