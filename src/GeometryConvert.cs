@@ -257,7 +257,8 @@ namespace GeometryConvert
 		/// meets another vertex or edge inside the room. The outline is then split along that cut,
 		/// the cut is recorded as an internal aperture of type 2, and both halves are recursed on.
 		/// Four points give a box directly; three points give a box whose fourth corner is the
-		/// midpoint of points[1] and points[2]; fewer than three write nothing.
+		/// midpoint of points[1] and points[2]; fewer than three write nothing. An outline of more
+		/// than four corners with no reflex vertex is cut from its last vertex to points[2].
 		/// </summary>
 		private void func_podel(XYZ[] points, int points_number, Room room, ref int aper_num, XYZ[] aper1, XYZ[] aper2, double[] aperZ, int[] apertp, double upper_z2, ref int numITEM, ref int TBox_ID, XmlDocument document, XmlNode subElement19, XYZ[] box1, XYZ[] box2, XYZ[] box3, XYZ[] box4, int[] boxID, int[] TRoom_ID, ref int box_num, ElementId[] boxLevel, ElementId levelId, int TRoomID, string[] apername, int[] aperid)
 		{
@@ -271,19 +272,22 @@ namespace GeometryConvert
 					// A vertex counts as reflex (flag true) when a short probe across its corner,
 					// from 1% along the previous edge to 1% along the next, leaves the polygon;
 					// isSegmentInRoom_Rough only samples 30% to 80% of that probe, so a thin notch
-					// can be missed. Convex vertices are skipped.
+					// can be missed. Convex vertices are skipped, but for the last one of a convex
+					// outline.
 					flag = ((i != 0) ? ((i != points_number - 1) ? (!isSegmentInRoom_Rough(points[i] + num2 * (points[i - 1] - points[i]), points[i] + num2 * (points[i + 1] - points[i]), room, points, points_number)) : (!isSegmentInRoom_Rough(points[points_number - 1] + num2 * (points[points_number - 2] - points[points_number - 1]), points[points_number - 1] + num2 * (points[0] - points[points_number - 1]), room, points, points_number))) : (!isSegmentInRoom_Rough(points[0] + num2 * (points[points_number - 1] - points[0]), points[0] + num2 * (points[1] - points[0]), room, points, points_number)));
-					if (!flag)
+					// Reaching the last vertex without a reflex one means the outline is convex, so
+					// the cut from it to points[2] splits off four corners.
+					if (!flag && i < points_number - 1)
 					{
 						continue;
 					}
-					bool flag2 = false;
+					bool flag2 = !flag;
 					bool flag3 = false;
-					int num3 = 0;
+					int num3 = 2;
 					int num4 = 0;
 					int num5 = 0;
 					XYZ xYZ = new XYZ(0.0, 0.0, 0.0);
-					for (int num6 = 0; num6 < points_number; num6++)
+					for (int num6 = 0; !flag2 && num6 < points_number; num6++)
 					{
 						if (num6 == i || num6 == module(i + 1, points_number) || num6 == module(i - 1, points_number))
 						{
@@ -625,7 +629,8 @@ namespace GeometryConvert
 
 		/// <summary>
 		/// Tests, in either direction, whether an aperture with these end points already exists, so
-		/// a door shared by two boxes is added only once.
+		/// a door shared by two boxes, or a door or window met on several boundary segments, is
+		/// added only once.
 		/// </summary>
 		private bool aperture_exists(XYZ p1, XYZ p2, XYZ[] aper1, XYZ[] aper2, int aper_num)
 		{
@@ -1065,6 +1070,9 @@ namespace GeometryConvert
 									points_number2++;
 								}
 							}
+							// Only the first loop, the outer boundary, makes the ring; inner loops
+							// such as a column's are left out of it.
+							break;
 						}
 					}
 					// The closing point repeats the first, so it is dropped to leave an open ring.
@@ -1109,8 +1117,9 @@ namespace GeometryConvert
 								double wallWidth = wall.Width;
 								XYZ normal = new XYZ(0.0, 0.0, 1.0);
 								// The wall's location line is offset by half its width to both
-								// faces. Door openings are projected onto each face to get the
-								// room-side and far-side edges of the opening.
+								// faces. Door openings are projected onto each face: the door
+								// lies on innerSide and its far edge on outerSide, whichever
+								// face the room is on.
 								Curve innerSide = wallCurve.Curve.CreateOffset(wallWidth / 2.0 * -1.0, normal);
 								Curve outerSide = wallCurve.Curve.CreateOffset(wallWidth / 2.0, normal);
 								foreach (ElementId insertId in wall.FindInserts(true, true, true, true))
@@ -1192,8 +1201,20 @@ namespace GeometryConvert
 													aper_num++;
 													// Adds a wall-thickness box spanning the inner and
 													// outer opening lines, so the door aperture links
-													// the room's box to this box.
+													// the box beyond innerSide to this box.
 													createITEM(ref numITEM, ref TBox_ID, doorStart, doorEnd, innerEnd, innerStart, upper_z, xmlDocument, xmlNode20, box1, box2, box3, box4, boxID, boxRoomID, ref box_num, boxLevel, level.Id, room.Id.IntegerValue);
+													// The door is added here unless a room on innerSide
+													// added it, so with no room there it is an exit.
+													if (!aperture_exists(innerStart, innerEnd, aper1, aper2, aper_num))
+													{
+														apername[aper_num] = insert.Name;
+														aperid[aper_num] = insert.Id.IntegerValue;
+														aper1[aper_num] = innerStart;
+														aper2[aper_num] = innerEnd;
+														aperZ[aper_num] = doorBox.Max.Z;
+														apertp[aper_num] = 0;
+														aper_num++;
+													}
 												}
 												break;
 											}
@@ -1202,8 +1223,12 @@ namespace GeometryConvert
 									if (insert.Category.Name == "Windows" || insert.Category.Name == "Окна")
 									{
 										BoundingBoxXYZ windowBox = insert.get_BoundingBox(null);
-										XYZ windowStart = innerSide.Project(windowBox.Min).XYZPoint;
-										XYZ windowEnd = innerSide.Project(windowBox.Max).XYZPoint;
+										// The window is projected onto the face that this boundary
+										// segment runs along, whichever way the wall was drawn.
+										XYZ segmentPoint = segment.GetCurve().GetEndPoint(0);
+										Curve windowSide = segment_len(outerSide.Project(segmentPoint).XYZPoint, segmentPoint) < segment_len(innerSide.Project(segmentPoint).XYZPoint, segmentPoint) ? outerSide : innerSide;
+										XYZ windowStart = windowSide.Project(windowBox.Min).XYZPoint;
+										XYZ windowEnd = windowSide.Project(windowBox.Max).XYZPoint;
 										for (int b = 0; b < box_num; b++)
 										{
 											if (boxLevel[b] != level.Id || boxRoomID[b] != room.Id.IntegerValue || !segment_on_box(windowStart, windowEnd, box1[b], box2[b], box3[b], box4[b]))
@@ -1262,13 +1287,16 @@ namespace GeometryConvert
 											}
 											XYZ apertureStart = new XYZ(windowStart.X, windowStart.Y, bottom);
 											XYZ apertureEnd = new XYZ(windowEnd.X, windowEnd.Y, bottom);
-											apername[aper_num] = insert.Name;
-											aperid[aper_num] = insert.Id.IntegerValue;
-											aper1[aper_num] = apertureStart;
-											aper2[aper_num] = apertureEnd;
-											aperZ[aper_num] = top;
-											apertp[aper_num] = 1;
-											aper_num++;
+											if (!aperture_exists(apertureStart, apertureEnd, aper1, aper2, aper_num))
+											{
+												apername[aper_num] = insert.Name;
+												aperid[aper_num] = insert.Id.IntegerValue;
+												aper1[aper_num] = apertureStart;
+												aper2[aper_num] = apertureEnd;
+												aperZ[aper_num] = top;
+												apertp[aper_num] = 1;
+												aper_num++;
+											}
 											break;
 										}
 									}

@@ -36,7 +36,8 @@ namespace RevitHost
 		/// <summary>
 		/// Reads one element a line, lengths in feet:
 		/// level id name elevation; wall id levelId x1 y1 x2 y2 width;
-		/// room id levelId name number height, then its corners "x y boundingElementId";
+		/// room id levelId name number height, then its corners "x y boundingElementId", with "loop"
+		/// before the corners of each inner boundary loop;
 		/// door|window id levelId hostWallId name minx miny minz maxx maxy maxz [door type parameter].
 		/// </summary>
 		public static Document ReadModel(string path)
@@ -68,14 +69,18 @@ namespace RevitHost
 						loop.Add(new BoundarySegment(Id(corners[i][2]), new Curve(new XYZ(D(corners[i][0]), D(corners[i][1]), z), new XYZ(D(next[0]), D(next[1]), z))));
 					}
 					room.Boundary.Add(loop);
-					room.BoundingBox = new BoundingBoxXYZ
+					room.BoundingBox = room.BoundingBox ?? new BoundingBoxXYZ
 					{
 						Min = new XYZ(corners.Min(c => D(c[0])), corners.Min(c => D(c[1])), z),
 						Max = new XYZ(corners.Max(c => D(c[0])), corners.Max(c => D(c[1])), z + roomHeight)
 					};
 				}
-				room = null;
 				corners.Clear();
+				if (f[0] == "loop")
+				{
+					continue;
+				}
+				room = null;
 				ElementId levelId = f.Length > 2 && f[0] != "level" ? Id(f[2]) : null;
 				switch (f[0])
 				{

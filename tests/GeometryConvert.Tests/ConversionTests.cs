@@ -106,6 +106,13 @@ namespace GeometryConvert.Tests
 			Assert.Equal("0.07621951 0.07621951 3.04878049 5.9135508 0.07621951 3.04878049 2.99488515 2.99488515 3.04878049 0.07621951 5.9135508 3.04878049", triangle["DOWNXYZ"].InnerText);
 			Assert.Null(xml.SelectSingleNode("//ROOMLIST/*[ID='104']"));
 			Assert.Equal("1", xml.SelectSingleNode("//FLOORLIST/ITEM1/ROOMLIST/Count").InnerText);
+			// A convex outline of five corners is cut in two; a column's inner loop stays out of the outline.
+			xml = Convert("level 1 L 0\nroom 2 1 Chamfered 1 9\n0 0 0\n10 0 0\n10 8 0\n8 10 0\n0 10 0\nroom 3 1 Column 2 9\n20 0 0\n30 0 0\n30 10 0\n20 10 0\nloop\n24 4 0\n24 6 0\n26 6 0\n26 4 0");
+			XmlNode[] chamfered = Items(xml.SelectSingleNode("//ROOMLIST/*[ID='2']/GEOM"), "THexagedron");
+			XmlNode chamferCut = xml.SelectSingleNode("//APERTURELIST/*[TP='2']");
+			Assert.Equal(chamfered.Select(b => b["ID"].InnerText), new[] { chamferCut["BOX1"].InnerText, chamferCut["BOX2"].InnerText });
+			XmlNode column = Items(xml.SelectSingleNode("//ROOMLIST/*[ID='3']/GEOM"), "THexagedron").Single();
+			Assert.Equal("6.09756098 0 0 9.14634146 0 0 9.14634146 3.04878049 0 6.09756098 3.04878049 0", column["DOWNXYZ"].InnerText);
 		}
 
 		[Fact]
@@ -121,8 +128,9 @@ namespace GeometryConvert.Tests
 			Assert.Equal(new[] { "3.125", "3.125", hallBoxes[0]["ID"].InnerText }, new[] { farFace["P1X"].InnerText, farFace["P2X"].InnerText, farFace["BOX1"].InnerText });
 			Assert.Equal("3", Aperture(xml, "OuterDoor_202_")["TP"].InnerText);
 			// A door whose type parameter is 0.01 or less is left out; one without it is kept.
-			xml = Convert("level 1 L 0\nwall 5 1 0 0 10 0 0.5\nroom 2 1 R 1 9\n0.25 0.25 5\n9.75 0.25 0\n9.75 9.75 0\n0.25 9.75 0\ndoor 3 1 5 Low 1 -0.25 0 2 0.25 7 0.01\ndoor 4 1 5 Plain 5 -0.25 0 6 0.25 7");
-			Assert.Equal(new[] { "Plain_4_2" }, xml.SelectNodes("//APERTURELIST/*/NAME").Cast<XmlNode>().Select(n => n.InnerText));
+			// Wall 6 is drawn with the room on its positive offset side; its door still becomes an exit.
+			xml = Convert("level 1 L 0\nwall 5 1 0 0 10 0 0.5\nwall 6 1 0 10 10 10 0.5\nroom 2 1 R 1 9\n0.25 0.25 5\n9.75 0.25 0\n9.75 9.75 6\n0.25 9.75 0\ndoor 3 1 5 Low 1 -0.25 0 2 0.25 7 0.01\ndoor 4 1 5 Plain 5 -0.25 0 6 0.25 7\ndoor 7 1 6 Exit 5 9.75 0 6 10.25 7");
+			Assert.Equal(new[] { "3 Plain_4_3", "2 Проем_4", "3 Exit_7_5" }, xml.SelectNodes("//APERTURELIST/*[NAME]").Cast<XmlNode>().Select(n => n["TP"].InnerText + " " + n["NAME"].InnerText));
 		}
 
 		[Fact]
@@ -130,6 +138,10 @@ namespace GeometryConvert.Tests
 		{
 			XmlNode window = Aperture(Convert(Sample), "Window_203_");
 			Assert.Equal(new[] { "1", "0.91463415", "2.97256098", "0.91463415", "1.82926829", "1" }, new[] { "TP", "P1X", "P1Y", "P1Z", "P2Z", "BOX1" }.Select(n => window[n].InnerText));
+			// A window whose wall bounds the room as two segments is added once; wall 11 has the room
+			// on its positive offset side.
+			XmlDocument xml = Convert("level 1 L 0\nwall 11 1 10 0 0 0 0.5\nwall 18 1 10 10 0 10 0.5\nroom 2 1 R 1 9\n0.25 0.25 11\n9.75 0.25 0\n9.75 9.75 18\n5 9.75 18\n0.25 9.75 0\nwindow 3 1 18 W 6 9.75 3 8 10.25 6\nwindow 4 1 11 V 6 -0.25 3 8 0.25 6");
+			Assert.Equal(new[] { "V_4_2", "W_3_3" }, xml.SelectNodes("//APERTURELIST/*/NAME").Cast<XmlNode>().Select(n => n.InnerText));
 		}
 	}
 }
