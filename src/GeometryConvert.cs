@@ -272,8 +272,7 @@ namespace GeometryConvert
 					// A vertex counts as reflex (flag true) when a short probe across its corner,
 					// from 1% along the previous edge to 1% along the next, leaves the polygon;
 					// isSegmentInRoom_Rough only samples 30% to 80% of that probe, so a thin notch
-					// can be missed. Convex vertices are skipped, but for the last one of a convex
-					// outline.
+					// can be missed. Convex vertices are skipped.
 					flag = ((i != 0) ? ((i != points_number - 1) ? (!isSegmentInRoom_Rough(points[i] + num2 * (points[i - 1] - points[i]), points[i] + num2 * (points[i + 1] - points[i]), room, points, points_number)) : (!isSegmentInRoom_Rough(points[points_number - 1] + num2 * (points[points_number - 2] - points[points_number - 1]), points[points_number - 1] + num2 * (points[0] - points[points_number - 1]), room, points, points_number))) : (!isSegmentInRoom_Rough(points[0] + num2 * (points[points_number - 1] - points[0]), points[0] + num2 * (points[1] - points[0]), room, points, points_number)));
 					// Reaching the last vertex without a reflex one means the outline is convex, so
 					// the cut from it to points[2] splits off four corners.
