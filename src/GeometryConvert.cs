@@ -41,9 +41,9 @@ namespace GeometryConvert
 		}
 
 		/// <summary>
-		/// Divisor applied to every exported coordinate and height.
+		/// Feet in a metre: every exported coordinate and height, in Revit's feet, is divided by it.
 		/// </summary>
-		public double Morphk = 3.28;
+		public double FeetPerMeter = 3.28;
 
 		public Form form;
 
@@ -712,7 +712,7 @@ namespace GeometryConvert
 		/// <summary>
 		/// Appends one box named ITEM&lt;n&gt; under the room GEOM and records its four plan
 		/// corners, level, TBox_ID and room id at slot box_num. Aperture matching later searches
-		/// those arrays. Corners are divided by Morphk on output; for example, 32.8 becomes 10.
+		/// those arrays. Corners are divided by FeetPerMeter on output; for example, 32.8 becomes 10.
 		/// DOWNXYZ keeps each corner's own Z and UPXYZ uses z for all four. Commas are replaced
 		/// with dots so that decimal-comma cultures still write dot decimals.
 		/// </summary>
@@ -742,10 +742,10 @@ namespace GeometryConvert
 			XmlNode xmlNode5 = document.CreateElement("NAME");
 			xmlNode5.InnerText = "Блок_" + TBox_ID;
 			xmlNode.AppendChild(xmlNode5);
-			p1 /= Morphk;
-			p2 /= Morphk;
-			p3 /= Morphk;
-			p4 /= Morphk;
+			p1 /= FeetPerMeter;
+			p2 /= FeetPerMeter;
+			p3 /= FeetPerMeter;
+			p4 /= FeetPerMeter;
 			XmlNode xmlNode6 = document.CreateElement("DOWNXYZ");
 			string text = "";
 			text = text + Math.Round(p1.X, 8) + " " + Math.Round(p1.Y, 8) + " " + Math.Round(p1.Z, 8);
@@ -756,10 +756,10 @@ namespace GeometryConvert
 			xmlNode.AppendChild(xmlNode6);
 			XmlNode xmlNode7 = document.CreateElement("UPXYZ");
 			string text2 = "";
-			text2 = text2 + Math.Round(p1.X, 8) + " " + Math.Round(p1.Y, 8) + " " + Math.Round(z / Morphk, 8);
-			text2 = text2 + " " + Math.Round(p2.X, 8) + " " + Math.Round(p2.Y, 8) + " " + Math.Round(z / Morphk, 8);
-			text2 = text2 + " " + Math.Round(p3.X, 8) + " " + Math.Round(p3.Y, 8) + " " + Math.Round(z / Morphk, 8);
-			text2 = text2 + " " + Math.Round(p4.X, 8) + " " + Math.Round(p4.Y, 8) + " " + Math.Round(z / Morphk, 8);
+			text2 = text2 + Math.Round(p1.X, 8) + " " + Math.Round(p1.Y, 8) + " " + Math.Round(z / FeetPerMeter, 8);
+			text2 = text2 + " " + Math.Round(p2.X, 8) + " " + Math.Round(p2.Y, 8) + " " + Math.Round(z / FeetPerMeter, 8);
+			text2 = text2 + " " + Math.Round(p3.X, 8) + " " + Math.Round(p3.Y, 8) + " " + Math.Round(z / FeetPerMeter, 8);
+			text2 = text2 + " " + Math.Round(p4.X, 8) + " " + Math.Round(p4.Y, 8) + " " + Math.Round(z / FeetPerMeter, 8);
 			xmlNode7.InnerText = text2.Replace(",", ".");
 			xmlNode.AppendChild(xmlNode7);
 		}
@@ -1375,24 +1375,24 @@ namespace GeometryConvert
 						xmlNode27.AppendChild(xmlNode32);
 					}
 					XmlNode xmlNode33 = xmlDocument.CreateElement("P1X");
-					xmlNode33.InnerText = Math.Round(aper1[i].X / Morphk, 8).ToString().Replace(",", ".");
+					xmlNode33.InnerText = Math.Round(aper1[i].X / FeetPerMeter, 8).ToString().Replace(",", ".");
 					xmlNode27.AppendChild(xmlNode33);
 					XmlNode xmlNode34 = xmlDocument.CreateElement("P1Y");
-					xmlNode34.InnerText = Math.Round(aper1[i].Y / Morphk, 8).ToString().Replace(",", ".");
+					xmlNode34.InnerText = Math.Round(aper1[i].Y / FeetPerMeter, 8).ToString().Replace(",", ".");
 					xmlNode27.AppendChild(xmlNode34);
 					XmlNode xmlNode35 = xmlDocument.CreateElement("P1Z");
-					xmlNode35.InnerText = Math.Round(aper1[i].Z / Morphk, 8).ToString().Replace(",", ".");
+					xmlNode35.InnerText = Math.Round(aper1[i].Z / FeetPerMeter, 8).ToString().Replace(",", ".");
 					xmlNode27.AppendChild(xmlNode35);
 					XmlNode xmlNode36 = xmlDocument.CreateElement("P2X");
-					xmlNode36.InnerText = Math.Round(aper2[i].X / Morphk, 8).ToString().Replace(",", ".");
+					xmlNode36.InnerText = Math.Round(aper2[i].X / FeetPerMeter, 8).ToString().Replace(",", ".");
 					xmlNode27.AppendChild(xmlNode36);
 					XmlNode xmlNode37 = xmlDocument.CreateElement("P2Y");
-					xmlNode37.InnerText = Math.Round(aper2[i].Y / Morphk, 8).ToString().Replace(",", ".");
+					xmlNode37.InnerText = Math.Round(aper2[i].Y / FeetPerMeter, 8).ToString().Replace(",", ".");
 					xmlNode27.AppendChild(xmlNode37);
 					XmlNode xmlNode38 = xmlDocument.CreateElement("P2Z");
 					// P2Z is the aperture's top height from aperZ, not the Z of the second end
 					// point.
-					xmlNode38.InnerText = Math.Round(aperZ[i] / Morphk, 8).ToString().Replace(",", ".");
+					xmlNode38.InnerText = Math.Round(aperZ[i] / FeetPerMeter, 8).ToString().Replace(",", ".");
 					xmlNode27.AppendChild(xmlNode38);
 					XmlNode xmlNode39 = xmlDocument.CreateElement("BOX1");
 					xmlNode39.InnerText = firstBox.ToString();
