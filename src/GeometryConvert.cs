@@ -47,7 +47,7 @@ namespace GeometryConvert
 
 		public Form form;
 
-		public void button1_Click(object sender, EventArgs e)
+		public void okButton_Click(object sender, EventArgs e)
 		{
 			form.Close();
 		}
@@ -56,7 +56,7 @@ namespace GeometryConvert
 		{
 			UIApplication uiapp = commandData.Application;
 			Document document = uiapp.ActiveUIDocument.Document;
-			Element spifi = document.ProjectInformation;
+			Element projectInformation = document.ProjectInformation;
 			// Output is written next to the project file as <project path>_Converted.xml, and any
 			// existing file there is replaced.
 			string PathToXML = document.PathName + "_Converted.xml";
@@ -71,22 +71,22 @@ namespace GeometryConvert
 		{
 			FilteredElementCollector filteredElementCollector = new FilteredElementCollector(document);
 			filteredElementCollector.OfClass(typeof(Wall)).ToElements();
-			foreach (Element item in filteredElementCollector)
+			foreach (Element wallElement in filteredElementCollector)
 			{
-				Wall wall = item as Wall;
+				Wall wall = wallElement as Wall;
 				LocationCurve locationCurve = wall.Location as LocationCurve;
-				foreach (ElementId item2 in wall.FindInserts(true, true, true, true))
+				foreach (ElementId insertId in wall.FindInserts(true, true, true, true))
 				{
-					Element element = document.GetElement(item2);
-					if (element.Category.Name == "Doors" || element.Category.Name == "Двери")
+					Element insert = document.GetElement(insertId);
+					if (insert.Category.Name == "Doors" || insert.Category.Name == "Двери")
 					{
-						BoundingBoxXYZ boundingBoxXYZ = element.get_BoundingBox(null);
+						BoundingBoxXYZ boundingBoxXYZ = insert.get_BoundingBox(null);
 						_ = locationCurve.Curve.Project(boundingBoxXYZ.Min).XYZPoint;
 						_ = locationCurve.Curve.Project(boundingBoxXYZ.Max).XYZPoint;
 					}
-					if (element.Category.Name == "Windows" || element.Category.Name == "Окна")
+					if (insert.Category.Name == "Windows" || insert.Category.Name == "Окна")
 					{
-						element.get_BoundingBox(null);
+						insert.get_BoundingBox(null);
 					}
 				}
 			}
@@ -95,11 +95,11 @@ namespace GeometryConvert
 		private void GetStairInfo(Document document)
 		{
 			FilteredElementCollector filteredElementCollector = new FilteredElementCollector(document);
-			foreach (Element item in filteredElementCollector.OfClass(typeof(StairsLanding)).ToElements())
+			foreach (Element landing in filteredElementCollector.OfClass(typeof(StairsLanding)).ToElements())
 			{
 			}
 			filteredElementCollector = new FilteredElementCollector(document);
-			foreach (Element item2 in filteredElementCollector.OfClass(typeof(StairsRun)).ToElements())
+			foreach (Element run in filteredElementCollector.OfClass(typeof(StairsRun)).ToElements())
 			{
 			}
 		}
@@ -107,29 +107,29 @@ namespace GeometryConvert
 		private void Getinfo_Level(Document document)
 		{
 			StringBuilder stringBuilder = new StringBuilder();
-			int num = 0;
+			int levelCount = 0;
 			FilteredElementCollector filteredElementCollector = new FilteredElementCollector(document);
-			foreach (Element item in filteredElementCollector.OfClass(typeof(Level)).ToElements())
+			foreach (Element levelElement in filteredElementCollector.OfClass(typeof(Level)).ToElements())
 			{
-				Level level = item as Level;
+				Level level = levelElement as Level;
 				if (level != null)
 				{
 					stringBuilder.Append("\nLevel Name: " + level.Name);
 					filteredElementCollector = new FilteredElementCollector(document);
 					filteredElementCollector.OfCategory(BuiltInCategory.OST_Rooms);
 					Room room = null;
-					foreach (Element item2 in filteredElementCollector)
+					foreach (Element roomElement in filteredElementCollector)
 					{
-						room = item2 as Room;
+						room = roomElement as Room;
 						if (room.LevelId == level.Id)
 						{
 							stringBuilder.Append("\n" + room.Name);
 						}
 					}
-					num++;
+					levelCount++;
 				}
 			}
-			stringBuilder.Append("\n\n There are " + num + " levels in the document!");
+			stringBuilder.Append("\n\n There are " + levelCount + " levels in the document!");
 			TaskDialog.Show("Revit", stringBuilder.ToString());
 		}
 
@@ -145,18 +145,18 @@ namespace GeometryConvert
 			IList<IList<BoundarySegment>> boundarySegments = room.GetBoundarySegments(options);
 			if (boundarySegments != null)
 			{
-				foreach (IList<BoundarySegment> item in boundarySegments)
+				foreach (IList<BoundarySegment> segmentList in boundarySegments)
 				{
 					text += "\nBoundarySegment of the room: ";
-					foreach (BoundarySegment item2 in item)
+					foreach (BoundarySegment segment in segmentList)
 					{
-						if (document.GetElement(item2.ElementId) is Wall)
+						if (document.GetElement(segment.ElementId) is Wall)
 						{
-							XYZ endPoint = item2.GetCurve().GetEndPoint(0);
-							text = text + "\nCurve start point: " + XYZToString(endPoint);
-							XYZ endPoint2 = item2.GetCurve().GetEndPoint(1);
-							text = text + "\nCurve end point: " + XYZToString(endPoint2);
-							text = text + "\nBoundary element id: " + item2.ElementId.IntegerValue;
+							XYZ startPoint = segment.GetCurve().GetEndPoint(0);
+							text = text + "\nCurve start point: " + XYZToString(startPoint);
+							XYZ endPoint = segment.GetCurve().GetEndPoint(1);
+							text = text + "\nCurve end point: " + XYZToString(endPoint);
+							text = text + "\nBoundary element id: " + segment.ElementId.IntegerValue;
 						}
 					}
 				}
@@ -864,7 +864,7 @@ namespace GeometryConvert
 			button.Text = "OK";
 			button.Size = new Size(75, 23);
 			button.Parent = form;
-			button.Click += new EventHandler(button1_Click);
+			button.Click += okButton_Click;
 			int levelCount = 0;
 			FilteredElementCollector levelCollector = new FilteredElementCollector(document2);
 			levelCollector.OfClass(typeof(Level));
