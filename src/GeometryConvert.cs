@@ -214,10 +214,10 @@ namespace GeometryConvert
 		/// </summary>
 		private void point_next_to_point(XYZ[] points, ref int points_number)
 		{
-			double num = 1.0;
+			double minLength = 1.0;
 			for (int i = 0; i < points_number - 1; i++)
 			{
-				if (segment_len(points[i], points[i + 1]) < num)
+				if (segment_len(points[i], points[i + 1]) < minLength)
 				{
 					for (int j = i + 1; j < points_number - 1; j++)
 					{
@@ -227,7 +227,7 @@ namespace GeometryConvert
 					i--;
 				}
 			}
-			if (segment_len(points[points_number - 1], points[0]) < num)
+			if (segment_len(points[points_number - 1], points[0]) < minLength)
 			{
 				points_number--;
 			}
@@ -240,9 +240,9 @@ namespace GeometryConvert
 
 		/// <summary>
 		/// Wraps an index into range 0 to b-1 for the values used here, where a lies between -b and
-		/// 2b-1; it is not a general modulo. Example: module(-1, 6) is 5 and module(6, 6) is 0.
+		/// 2b-1; it is not a general modulo. Example: wrap_index(-1, 6) is 5 and wrap_index(6, 6) is 0.
 		/// </summary>
-		private int module(int a, int b)
+		private int wrap_index(int a, int b)
 		{
 			if (a < 0)
 			{
@@ -288,7 +288,7 @@ namespace GeometryConvert
 					XYZ xYZ = new XYZ(0.0, 0.0, 0.0);
 					for (int num6 = 0; !flag2 && num6 < points_number; num6++)
 					{
-						if (num6 == i || num6 == module(i + 1, points_number) || num6 == module(i - 1, points_number))
+						if (num6 == i || num6 == wrap_index(i + 1, points_number) || num6 == wrap_index(i - 1, points_number))
 						{
 							continue;
 						}
@@ -296,14 +296,14 @@ namespace GeometryConvert
 						// Edges are treated as parallel when both are horizontal within num, or
 						// when their dX/dY ratios differ by less than num squared. Both edges are
 						// expressed as dX/dY so that vertical edges never divide by zero here.
-						if (Math.Abs(points[module(i - 1, points_number)].Y - points[i].Y) < num)
+						if (Math.Abs(points[wrap_index(i - 1, points_number)].Y - points[i].Y) < num)
 						{
-							if (Math.Abs(points[module(num6 - 1, points_number)].Y - points[num6].Y) < num)
+							if (Math.Abs(points[wrap_index(num6 - 1, points_number)].Y - points[num6].Y) < num)
 							{
 								flag4 = true;
 							}
 						}
-						else if (Math.Abs(points[module(num6 - 1, points_number)].Y - points[num6].Y) > num && Math.Abs((points[module(i - 1, points_number)].X - points[i].X) / (points[module(i - 1, points_number)].Y - points[i].Y) - (points[module(num6 - 1, points_number)].X - points[num6].X) / (points[module(num6 - 1, points_number)].Y - points[num6].Y)) < num * num)
+						else if (Math.Abs(points[wrap_index(num6 - 1, points_number)].Y - points[num6].Y) > num && Math.Abs((points[wrap_index(i - 1, points_number)].X - points[i].X) / (points[wrap_index(i - 1, points_number)].Y - points[i].Y) - (points[wrap_index(num6 - 1, points_number)].X - points[num6].X) / (points[wrap_index(num6 - 1, points_number)].Y - points[num6].Y)) < num * num)
 						{
 							flag4 = true;
 						}
@@ -314,14 +314,14 @@ namespace GeometryConvert
 							// into i, checked by testing collinearity of points[i-1], points[i]
 							// and points[num6]. Parallel edges that are not collinear are skipped,
 							// because a line extension can never reach them.
-							if (Math.Abs(points[module(i - 1, points_number)].Y - points[i].Y) < num)
+							if (Math.Abs(points[wrap_index(i - 1, points_number)].Y - points[i].Y) < num)
 							{
-								if (Math.Abs(points[module(i - 1, points_number)].Y - points[num6].Y) < num)
+								if (Math.Abs(points[wrap_index(i - 1, points_number)].Y - points[num6].Y) < num)
 								{
 									flag4 = true;
 								}
 							}
-							else if (Math.Abs(points[module(i - 1, points_number)].Y - points[num6].Y) > num && Math.Abs((points[module(i - 1, points_number)].X - points[i].X) / (points[module(i - 1, points_number)].Y - points[i].Y) - (points[module(i - 1, points_number)].X - points[num6].X) / (points[module(i - 1, points_number)].Y - points[num6].Y)) < num * num)
+							else if (Math.Abs(points[wrap_index(i - 1, points_number)].Y - points[num6].Y) > num && Math.Abs((points[wrap_index(i - 1, points_number)].X - points[i].X) / (points[wrap_index(i - 1, points_number)].Y - points[i].Y) - (points[wrap_index(i - 1, points_number)].X - points[num6].X) / (points[wrap_index(i - 1, points_number)].Y - points[num6].Y)) < num * num)
 							{
 								flag4 = true;
 							}
@@ -329,22 +329,22 @@ namespace GeometryConvert
 							{
 								continue;
 							}
-							if (isSegmentInRoom(points[i], points[module(num6 - 1, points_number)], room, points, points_number))
+							if (isSegmentInRoom(points[i], points[wrap_index(num6 - 1, points_number)], room, points, points_number))
 							{
 								if (isSegmentInRoom(points[i], points[num6], room, points, points_number))
 								{
-									if (point_in_segment(points[num6], points[i], points[module(num6 - 1, points_number)]))
+									if (point_in_segment(points[num6], points[i], points[wrap_index(num6 - 1, points_number)]))
 									{
 										flag2 = true;
 										num3 = num6;
 										break;
 									}
 									flag2 = true;
-									num3 = module(num6 - 1, points_number);
+									num3 = wrap_index(num6 - 1, points_number);
 									break;
 								}
 								flag2 = true;
-								num3 = module(num6 - 1, points_number);
+								num3 = wrap_index(num6 - 1, points_number);
 								break;
 							}
 							if (isSegmentInRoom(points[i], points[num6], room, points, points_number))
@@ -359,12 +359,12 @@ namespace GeometryConvert
 						// intersected by Cramer's rule. Example: a line through (0,0) and (0,2)
 						// and a line through (1,1) and (3,1) meet at (0,1). The Z of the result is
 						// taken from points[i], so the cut stays at this room's floor height.
-						double a = points[module(i - 1, points_number)].Y - points[i].Y;
-						double b = points[i].X - points[module(i - 1, points_number)].X;
-						double c = (0.0 - a) * points[module(i - 1, points_number)].X - b * points[module(i - 1, points_number)].Y;
-						double a2 = points[module(num6 - 1, points_number)].Y - points[num6].Y;
-						double b2 = points[num6].X - points[module(num6 - 1, points_number)].X;
-						double c2 = (0.0 - a2) * points[module(num6 - 1, points_number)].X - b2 * points[module(num6 - 1, points_number)].Y;
+						double a = points[wrap_index(i - 1, points_number)].Y - points[i].Y;
+						double b = points[i].X - points[wrap_index(i - 1, points_number)].X;
+						double c = (0.0 - a) * points[wrap_index(i - 1, points_number)].X - b * points[wrap_index(i - 1, points_number)].Y;
+						double a2 = points[wrap_index(num6 - 1, points_number)].Y - points[num6].Y;
+						double b2 = points[num6].X - points[wrap_index(num6 - 1, points_number)].X;
+						double c2 = (0.0 - a2) * points[wrap_index(num6 - 1, points_number)].X - b2 * points[wrap_index(num6 - 1, points_number)].Y;
 						double num8 = det(a, b, a2, b2);
 						xYZ = new XYZ((0.0 - det(c, b, c2, b2)) / num8, (0.0 - det(a, c, a2, c2)) / num8, points[i].Z);
 						if (isSegmentInRoom(points[i], xYZ, room, points, points_number))
@@ -375,21 +375,21 @@ namespace GeometryConvert
 							// up through the collinear branch.
 							for (int j = 0; j < points_number; j++)
 							{
-								if (j != i && j != module(num6 - 1, points_number) && j != num6 && point_in_segment(points[j], points[i], xYZ))
+								if (j != i && j != wrap_index(num6 - 1, points_number) && j != num6 && point_in_segment(points[j], points[i], xYZ))
 								{
 									flag5 = true;
 									break;
 								}
 							}
-							if (!flag5 && point_in_segment(xYZ, points[module(num6 - 1, points_number)], points[num6]))
+							if (!flag5 && point_in_segment(xYZ, points[wrap_index(num6 - 1, points_number)], points[num6]))
 							{
 								// If the intersection lands within num of an existing vertex, that
 								// vertex is used as the cut end (flag2), so no near-duplicate
 								// point is inserted into the outline.
-								if (Math.Abs(points[module(num6 - 1, points_number)].X - xYZ.X) < num && Math.Abs(points[module(num6 - 1, points_number)].Y - xYZ.Y) < num)
+								if (Math.Abs(points[wrap_index(num6 - 1, points_number)].X - xYZ.X) < num && Math.Abs(points[wrap_index(num6 - 1, points_number)].Y - xYZ.Y) < num)
 								{
 									flag2 = true;
-									num3 = module(num6 - 1, points_number);
+									num3 = wrap_index(num6 - 1, points_number);
 									break;
 								}
 								if (Math.Abs(points[num6].X - xYZ.X) < num && Math.Abs(points[num6].Y - xYZ.Y) < num)
@@ -402,7 +402,7 @@ namespace GeometryConvert
 								// corner to both halves. num4 and num5 keep the endpoints of the
 								// edge that was hit.
 								flag3 = true;
-								num4 = module(num6 - 1, points_number);
+								num4 = wrap_index(num6 - 1, points_number);
 								num5 = num6;
 								break;
 							}
@@ -419,17 +419,17 @@ namespace GeometryConvert
 						// back to num3, both inclusive, which is why each count has +1. Example:
 						// with 6 points, i = 1 and num3 = 4, the halves are 1,2,3,4 and 1,0,5,4,
 						// so 4 points each.
-						int num9 = module(num3 - i, points_number) + 1;
+						int num9 = wrap_index(num3 - i, points_number) + 1;
 						XYZ[] array = new XYZ[num9];
 						for (int k = 0; k < num9; k++)
 						{
-							array[k] = points[module(i + k, points_number)];
+							array[k] = points[wrap_index(i + k, points_number)];
 						}
-						int num10 = module(i - num3, points_number) + 1;
+						int num10 = wrap_index(i - num3, points_number) + 1;
 						XYZ[] array2 = new XYZ[num10];
 						for (int l = 0; l < num10; l++)
 						{
-							array2[l] = points[module(i - l, points_number)];
+							array2[l] = points[wrap_index(i - l, points_number)];
 						}
 						// Joining two pieces along a cut can leave straight-through vertices, and
 						// these are removed before recursion so that rectangles reach the
@@ -464,18 +464,18 @@ namespace GeometryConvert
 					aperZ[aper_num] = upper_z2;
 					apertp[aper_num] = 2;
 					aper_num++;
-					int num11 = module(num5 - i, points_number) + 1;
+					int num11 = wrap_index(num5 - i, points_number) + 1;
 					XYZ[] array3 = new XYZ[num11];
 					for (int n = 0; n < num11 - 1; n++)
 					{
-						array3[n] = points[module(i + n, points_number)];
+						array3[n] = points[wrap_index(i + n, points_number)];
 					}
 					array3[num11 - 1] = xYZ;
-					int num12 = module(i - num4, points_number) + 1;
+					int num12 = wrap_index(i - num4, points_number) + 1;
 					XYZ[] array4 = new XYZ[num12];
 					for (int num13 = 0; num13 < num12 - 1; num13++)
 					{
-						array4[num13] = points[module(i - num13, points_number)];
+						array4[num13] = points[wrap_index(i - num13, points_number)];
 					}
 					array4[num12 - 1] = xYZ;
 					points_on_line(array3, ref num11);
@@ -498,8 +498,8 @@ namespace GeometryConvert
 
 		private bool point_equals_point(XYZ p1, XYZ p2)
 		{
-			double num = 1E-05;
-			if (Math.Abs(p1.X - p2.X) < num && Math.Abs(p1.Y - p2.Y) < num && Math.Abs(p1.Z - p2.Z) < num)
+			double tolerance = 1E-05;
+			if (Math.Abs(p1.X - p2.X) < tolerance && Math.Abs(p1.Y - p2.Y) < tolerance && Math.Abs(p1.Z - p2.Z) < tolerance)
 			{
 				return true;
 			}
@@ -513,17 +513,17 @@ namespace GeometryConvert
 		/// strictly inside it at the same height (within 0.0001), copying its height, type, name
 		/// and id to both pieces. The caller must leave room for one more entry.
 		/// </summary>
-		private void divide_aper_in_two(ref int aper_num, XYZ[] aper1, XYZ[] aper2, double[] aperZ, int[] apertp, XYZ A, XYZ B, XYZ D, double upper_z2, string[] apername, int[] aperid)
+		private void divide_aper_in_two(ref int aper_num, XYZ[] aper1, XYZ[] aper2, double[] aperZ, int[] apertp, XYZ A, XYZ B, XYZ D, double upper_z, string[] apername, int[] aperid)
 		{
-			int num = aper_num;
-			bool flag = false;
-			for (int i = 0; i < num; i++)
+			int count = aper_num;
+			bool divided = false;
+			for (int i = 0; i < count; i++)
 			{
 				if (!(point_equals_point(A, aper1[i]) && point_equals_point(B, aper2[i])) && !(point_equals_point(B, aper1[i]) && point_equals_point(A, aper2[i])))
 				{
 					continue;
 				}
-				for (int j = i; j < num - 1; j++)
+				for (int j = i; j < count - 1; j++)
 				{
 					aper1[j] = aper1[j + 1];
 					aper2[j] = aper2[j + 1];
@@ -534,31 +534,31 @@ namespace GeometryConvert
 				}
 				aper1[aper_num - 1] = A;
 				aper2[aper_num - 1] = D;
-				aperZ[aper_num - 1] = upper_z2;
+				aperZ[aper_num - 1] = upper_z;
 				apertp[aper_num - 1] = 2;
 				aper1[aper_num] = D;
 				aper2[aper_num] = B;
-				aperZ[aper_num] = upper_z2;
+				aperZ[aper_num] = upper_z;
 				apertp[aper_num] = 2;
 				aper_num++;
-				flag = true;
+				divided = true;
 				break;
 			}
-			if (flag)
+			if (divided)
 			{
 				return;
 			}
-			for (int k = 0; k < num; k++)
+			for (int k = 0; k < count; k++)
 			{
 				if (!point_equals_point(D, aper1[k]) && !point_equals_point(D, aper2[k]) && point_in_segment(D, aper1[k], aper2[k]) && Math.Abs(D.Z - aper1[k].Z) < 0.0001)
 				{
-					XYZ xYZ = aper1[k];
-					XYZ xYZ2 = aper2[k];
-					double num2 = aperZ[k];
-					int num3 = apertp[k];
-					string text = apername[k];
-					int num4 = aperid[k];
-					for (int l = k; l < num - 1; l++)
+					XYZ start = aper1[k];
+					XYZ end = aper2[k];
+					double z = aperZ[k];
+					int type = apertp[k];
+					string name = apername[k];
+					int id = aperid[k];
+					for (int l = k; l < count - 1; l++)
 					{
 						aper1[l] = aper1[l + 1];
 						aper2[l] = aper2[l + 1];
@@ -567,18 +567,18 @@ namespace GeometryConvert
 						apername[l] = apername[l + 1];
 						aperid[l] = aperid[l + 1];
 					}
-					aper1[aper_num - 1] = xYZ;
+					aper1[aper_num - 1] = start;
 					aper2[aper_num - 1] = D;
-					aperZ[aper_num - 1] = num2;
-					apertp[aper_num - 1] = num3;
-					apername[aper_num - 1] = text;
-					aperid[aper_num - 1] = num4;
+					aperZ[aper_num - 1] = z;
+					apertp[aper_num - 1] = type;
+					apername[aper_num - 1] = name;
+					aperid[aper_num - 1] = id;
 					aper1[aper_num] = D;
-					aper2[aper_num] = xYZ2;
-					aperZ[aper_num] = num2;
-					apertp[aper_num] = num3;
-					apername[aper_num] = text;
-					aperid[aper_num] = num4;
+					aper2[aper_num] = end;
+					aperZ[aper_num] = z;
+					apertp[aper_num] = type;
+					apername[aper_num] = name;
+					aperid[aper_num] = id;
 					aper_num++;
 					break;
 				}
@@ -592,11 +592,11 @@ namespace GeometryConvert
 		/// </summary>
 		private bool point_in_segment(XYZ t, XYZ p1, XYZ p2)
 		{
-			double num = 1E-05;
-			double num2 = p2.Y - p1.Y;
-			double num3 = p1.X - p2.X;
-			double num4 = (0.0 - num2) * p1.X - num3 * p1.Y;
-			if (Math.Abs(num2 * t.X + num3 * t.Y + num4) > num)
+			double tolerance = 1E-05;
+			double a = p2.Y - p1.Y;
+			double b = p1.X - p2.X;
+			double c = (0.0 - a) * p1.X - b * p1.Y;
+			if (Math.Abs(a * t.X + b * t.Y + c) > tolerance)
 			{
 				return false;
 			}
@@ -605,14 +605,14 @@ namespace GeometryConvert
 
 		private bool point_in_box(XYZ t, XYZ p1, XYZ p2)
 		{
-			double num = 1E-05;
-			if (Math.Abs(t.X - Math.Min(p1.X, p2.X)) <= num || Math.Min(p1.X, p2.X) <= t.X)
+			double tolerance = 1E-05;
+			if (Math.Abs(t.X - Math.Min(p1.X, p2.X)) <= tolerance || Math.Min(p1.X, p2.X) <= t.X)
 			{
-				if (Math.Abs(Math.Max(p1.X, p2.X) - t.X) <= num || Math.Max(p1.X, p2.X) >= t.X)
+				if (Math.Abs(Math.Max(p1.X, p2.X) - t.X) <= tolerance || Math.Max(p1.X, p2.X) >= t.X)
 				{
-					if (Math.Abs(t.Y - Math.Min(p1.Y, p2.Y)) <= num || Math.Min(p1.Y, p2.Y) <= t.Y)
+					if (Math.Abs(t.Y - Math.Min(p1.Y, p2.Y)) <= tolerance || Math.Min(p1.Y, p2.Y) <= t.Y)
 					{
-						return Math.Abs(Math.Max(p1.Y, p2.Y) - t.Y) <= num || Math.Max(p1.Y, p2.Y) >= t.Y;
+						return Math.Abs(Math.Max(p1.Y, p2.Y) - t.Y) <= tolerance || Math.Max(p1.Y, p2.Y) >= t.Y;
 					}
 					return false;
 				}
@@ -653,7 +653,7 @@ namespace GeometryConvert
 			bool result = true;
 			for (int i = 0; i < 1023; i++)
 			{
-				if (!point_in_polygon(p1 + (p2 - p1) * ((double)(i + 1) / 1024.0), points, point_num))
+				if (!point_in_polygon(p1 + (p2 - p1) * ((i + 1) / 1024.0), points, point_num))
 				{
 					result = false;
 				}
@@ -666,7 +666,7 @@ namespace GeometryConvert
 			bool result = true;
 			for (int i = 2; i < 8; i++)
 			{
-				if (!point_in_polygon(p1 + (p2 - p1) * ((double)(i + 1) / 10.0), points, point_num))
+				if (!point_in_polygon(p1 + (p2 - p1) * ((i + 1) / 10.0), points, point_num))
 				{
 					result = false;
 				}
@@ -676,14 +676,14 @@ namespace GeometryConvert
 
 		private bool point_in_polygon(XYZ point, XYZ[] points, int point_num)
 		{
-			double[] array = new double[point_num];
-			double[] array2 = new double[point_num];
+			double[] vertx = new double[point_num];
+			double[] verty = new double[point_num];
 			for (int i = 0; i < point_num; i++)
 			{
-				array[i] = points[i].X;
-				array2[i] = points[i].Y;
+				vertx[i] = points[i].X;
+				verty[i] = points[i].Y;
 			}
-			return point_in_polygon2(point_num, array, array2, point.X, point.Y);
+			return point_in_polygon(point_num, vertx, verty, point.X, point.Y);
 		}
 
 		/// <summary>
@@ -692,19 +692,19 @@ namespace GeometryConvert
 		/// the outline. A horizontal edge never divides by zero, because the first condition fails
 		/// for it.
 		/// </summary>
-		private bool point_in_polygon2(int nvert, double[] vertx, double[] verty, double testx, double testy)
+		private bool point_in_polygon(int nvert, double[] vertx, double[] verty, double testx, double testy)
 		{
-			double num = 1E-07;
+			double tolerance = 1E-07;
 			bool result = false;
-			int num2 = 0;
-			int num3 = nvert - 1;
-			while (num2 < nvert)
+			int i = 0;
+			int j = nvert - 1;
+			while (i < nvert)
 			{
-				if (verty[num2] >= testy - num != verty[num3] >= testy - num && testx <= (vertx[num3] - vertx[num2]) * (testy - verty[num2]) / (verty[num3] - verty[num2]) + vertx[num2] + num)
+				if (verty[i] >= testy - tolerance != verty[j] >= testy - tolerance && testx <= (vertx[j] - vertx[i]) * (testy - verty[i]) / (verty[j] - verty[i]) + vertx[i] + tolerance)
 				{
 					result = !result;
 				}
-				num3 = num2++;
+				j = i++;
 			}
 			return result;
 		}
@@ -764,13 +764,13 @@ namespace GeometryConvert
 			xmlNode.AppendChild(xmlNode7);
 		}
 
-		private void copy_points(XYZ[] points_source, XYZ[] points_dist, ref int points_source_number, ref int points_dist_number)
+		private void copy_points(XYZ[] points_source, XYZ[] points_dest, ref int points_source_number, ref int points_dest_number)
 		{
 			for (int i = 0; i < points_source_number; i++)
 			{
-				points_dist[i] = points_source[i];
+				points_dest[i] = points_source[i];
 			}
-			points_dist_number = points_source_number;
+			points_dest_number = points_source_number;
 		}
 
 		/// <summary>
@@ -779,17 +779,17 @@ namespace GeometryConvert
 		/// </summary>
 		private void roll_points(XYZ[] points, int points_number, int d)
 		{
-			XYZ[] array = new XYZ[points_number];
-			int points_dist_number = points_number;
+			XYZ[] rolled = new XYZ[points_number];
+			int points_dest_number = points_number;
 			for (int i = 0; i < d; i++)
 			{
-				array[i] = points[points_number - d + i];
+				rolled[i] = points[points_number - d + i];
 			}
 			for (int j = d; j < points_number; j++)
 			{
-				array[j] = points[j - d];
+				rolled[j] = points[j - d];
 			}
-			copy_points(array, points, ref points_number, ref points_dist_number);
+			copy_points(rolled, points, ref points_number, ref points_dest_number);
 		}
 
 		/// <summary>
@@ -1089,8 +1089,8 @@ namespace GeometryConvert
 					}
 					points_on_line(points, ref points_number2);
 					XYZ[] pointsCopy = new XYZ[points_number2];
-					int points_dist_number = points_number2;
-					copy_points(points, pointsCopy, ref points_number2, ref points_dist_number);
+					int points_dest_number = points_number2;
+					copy_points(points, pointsCopy, ref points_number2, ref points_dest_number);
 					BoundingBoxXYZ boundingBoxXYZ = room.get_BoundingBox(null);
 					double upper_z = 0.0;
 					if (boundingBoxXYZ != null)
