@@ -260,97 +260,97 @@ namespace GeometryConvert
 		/// midpoint of points[1] and points[2]; fewer than three write nothing. An outline of more
 		/// than four corners with no reflex vertex is cut from its last vertex to points[2].
 		/// </summary>
-		private void func_podel(XYZ[] points, int points_number, Room room, ref int aper_num, XYZ[] aper1, XYZ[] aper2, double[] aperZ, int[] apertp, double upper_z2, ref int numITEM, ref int TBox_ID, XmlDocument document, XmlNode subElement19, XYZ[] box1, XYZ[] box2, XYZ[] box3, XYZ[] box4, int[] boxID, int[] TRoom_ID, ref int box_num, ElementId[] boxLevel, ElementId levelId, int TRoomID, string[] apername, int[] aperid)
+		private void split_into_boxes(XYZ[] points, int points_number, Room room, ref int aper_num, XYZ[] aper1, XYZ[] aper2, double[] aperZ, int[] apertp, double upper_z, ref int numITEM, ref int TBox_ID, XmlDocument xmlDocument, XmlNode geomNode, XYZ[] box1, XYZ[] box2, XYZ[] box3, XYZ[] box4, int[] boxID, int[] boxRoomID, ref int box_num, ElementId[] boxLevel, ElementId levelId, int TRoomID, string[] apername, int[] aperid)
 		{
-			double num = 1E-05;
+			double tolerance = 1E-05;
 			if (points_number > 4)
 			{
 				for (int i = 0; i < points_number; i++)
 				{
-					double num2 = 0.01;
-					bool flag = false;
-					// A vertex counts as reflex (flag true) when a short probe across its corner,
-					// from 1% along the previous edge to 1% along the next, leaves the polygon;
+					double probeFraction = 0.01;
+					// A vertex counts as reflex when a short probe across its corner, from 1%
+					// along the previous edge to 1% along the next, leaves the polygon;
 					// isSegmentInRoom_Rough only samples 30% to 80% of that probe, so a thin notch
 					// can be missed. Convex vertices are skipped.
-					flag = ((i != 0) ? ((i != points_number - 1) ? (!isSegmentInRoom_Rough(points[i] + num2 * (points[i - 1] - points[i]), points[i] + num2 * (points[i + 1] - points[i]), room, points, points_number)) : (!isSegmentInRoom_Rough(points[points_number - 1] + num2 * (points[points_number - 2] - points[points_number - 1]), points[points_number - 1] + num2 * (points[0] - points[points_number - 1]), room, points, points_number))) : (!isSegmentInRoom_Rough(points[0] + num2 * (points[points_number - 1] - points[0]), points[0] + num2 * (points[1] - points[0]), room, points, points_number)));
+					bool reflex = ((i != 0) ? ((i != points_number - 1) ? (!isSegmentInRoom_Rough(points[i] + probeFraction * (points[i - 1] - points[i]), points[i] + probeFraction * (points[i + 1] - points[i]), room, points, points_number)) : (!isSegmentInRoom_Rough(points[points_number - 1] + probeFraction * (points[points_number - 2] - points[points_number - 1]), points[points_number - 1] + probeFraction * (points[0] - points[points_number - 1]), room, points, points_number))) : (!isSegmentInRoom_Rough(points[0] + probeFraction * (points[points_number - 1] - points[0]), points[0] + probeFraction * (points[1] - points[0]), room, points, points_number)));
 					// Reaching the last vertex without a reflex one means the outline is convex, so
 					// the cut from it to points[2] splits off four corners.
-					if (!flag && i < points_number - 1)
+					if (!reflex && i < points_number - 1)
 					{
 						continue;
 					}
-					bool flag2 = !flag;
-					bool flag3 = false;
-					int num3 = 2;
-					int num4 = 0;
-					int num5 = 0;
-					XYZ xYZ = new XYZ(0.0, 0.0, 0.0);
-					for (int num6 = 0; !flag2 && num6 < points_number; num6++)
+					bool cutToVertex = !reflex;
+					bool cutToEdge = false;
+					int cutVertex = 2;
+					int hitEdgeStart = 0;
+					int hitEdgeEnd = 0;
+					XYZ cutPoint = new XYZ(0.0, 0.0, 0.0);
+					for (int candidate = 0; !cutToVertex && candidate < points_number; candidate++)
 					{
-						if (num6 == i || num6 == wrap_index(i + 1, points_number) || num6 == wrap_index(i - 1, points_number))
+						if (candidate == i || candidate == wrap_index(i + 1, points_number) || candidate == wrap_index(i - 1, points_number))
 						{
 							continue;
 						}
-						bool flag4 = false;
-						// Edges are treated as parallel when both are horizontal within num, or
-						// when their dX/dY ratios differ by less than num squared. Both edges are
-						// expressed as dX/dY so that vertical edges never divide by zero here.
-						if (Math.Abs(points[wrap_index(i - 1, points_number)].Y - points[i].Y) < num)
+						bool aligned = false;
+						// Edges are treated as parallel when both are horizontal within tolerance,
+						// or when their dX/dY ratios differ by less than tolerance squared. Both
+						// edges are expressed as dX/dY so that vertical edges never divide by zero
+						// here.
+						if (Math.Abs(points[wrap_index(i - 1, points_number)].Y - points[i].Y) < tolerance)
 						{
-							if (Math.Abs(points[wrap_index(num6 - 1, points_number)].Y - points[num6].Y) < num)
+							if (Math.Abs(points[wrap_index(candidate - 1, points_number)].Y - points[candidate].Y) < tolerance)
 							{
-								flag4 = true;
+								aligned = true;
 							}
 						}
-						else if (Math.Abs(points[wrap_index(num6 - 1, points_number)].Y - points[num6].Y) > num && Math.Abs((points[wrap_index(i - 1, points_number)].X - points[i].X) / (points[wrap_index(i - 1, points_number)].Y - points[i].Y) - (points[wrap_index(num6 - 1, points_number)].X - points[num6].X) / (points[wrap_index(num6 - 1, points_number)].Y - points[num6].Y)) < num * num)
+						else if (Math.Abs(points[wrap_index(candidate - 1, points_number)].Y - points[candidate].Y) > tolerance && Math.Abs((points[wrap_index(i - 1, points_number)].X - points[i].X) / (points[wrap_index(i - 1, points_number)].Y - points[i].Y) - (points[wrap_index(candidate - 1, points_number)].X - points[candidate].X) / (points[wrap_index(candidate - 1, points_number)].Y - points[candidate].Y)) < tolerance * tolerance)
 						{
-							flag4 = true;
+							aligned = true;
 						}
-						if (flag4)
+						if (aligned)
 						{
-							flag4 = false;
+							aligned = false;
 							// A parallel edge only matters if it lies on the same line as the edge
 							// into i, checked by testing collinearity of points[i-1], points[i]
-							// and points[num6]. Parallel edges that are not collinear are skipped,
-							// because a line extension can never reach them.
-							if (Math.Abs(points[wrap_index(i - 1, points_number)].Y - points[i].Y) < num)
+							// and points[candidate]. Parallel edges that are not collinear are
+							// skipped, because a line extension can never reach them.
+							if (Math.Abs(points[wrap_index(i - 1, points_number)].Y - points[i].Y) < tolerance)
 							{
-								if (Math.Abs(points[wrap_index(i - 1, points_number)].Y - points[num6].Y) < num)
+								if (Math.Abs(points[wrap_index(i - 1, points_number)].Y - points[candidate].Y) < tolerance)
 								{
-									flag4 = true;
+									aligned = true;
 								}
 							}
-							else if (Math.Abs(points[wrap_index(i - 1, points_number)].Y - points[num6].Y) > num && Math.Abs((points[wrap_index(i - 1, points_number)].X - points[i].X) / (points[wrap_index(i - 1, points_number)].Y - points[i].Y) - (points[wrap_index(i - 1, points_number)].X - points[num6].X) / (points[wrap_index(i - 1, points_number)].Y - points[num6].Y)) < num * num)
+							else if (Math.Abs(points[wrap_index(i - 1, points_number)].Y - points[candidate].Y) > tolerance && Math.Abs((points[wrap_index(i - 1, points_number)].X - points[i].X) / (points[wrap_index(i - 1, points_number)].Y - points[i].Y) - (points[wrap_index(i - 1, points_number)].X - points[candidate].X) / (points[wrap_index(i - 1, points_number)].Y - points[candidate].Y)) < tolerance * tolerance)
 							{
-								flag4 = true;
+								aligned = true;
 							}
-							if (!flag4)
+							if (!aligned)
 							{
 								continue;
 							}
-							if (isSegmentInRoom(points[i], points[wrap_index(num6 - 1, points_number)], room, points, points_number))
+							if (isSegmentInRoom(points[i], points[wrap_index(candidate - 1, points_number)], room, points, points_number))
 							{
-								if (isSegmentInRoom(points[i], points[num6], room, points, points_number))
+								if (isSegmentInRoom(points[i], points[candidate], room, points, points_number))
 								{
-									if (point_in_segment(points[num6], points[i], points[wrap_index(num6 - 1, points_number)]))
+									if (point_in_segment(points[candidate], points[i], points[wrap_index(candidate - 1, points_number)]))
 									{
-										flag2 = true;
-										num3 = num6;
+										cutToVertex = true;
+										cutVertex = candidate;
 										break;
 									}
-									flag2 = true;
-									num3 = wrap_index(num6 - 1, points_number);
+									cutToVertex = true;
+									cutVertex = wrap_index(candidate - 1, points_number);
 									break;
 								}
-								flag2 = true;
-								num3 = wrap_index(num6 - 1, points_number);
+								cutToVertex = true;
+								cutVertex = wrap_index(candidate - 1, points_number);
 								break;
 							}
-							if (isSegmentInRoom(points[i], points[num6], room, points, points_number))
+							if (isSegmentInRoom(points[i], points[candidate], room, points, points_number))
 							{
-								flag2 = true;
-								num3 = num6;
+								cutToVertex = true;
+								cutVertex = candidate;
 								break;
 							}
 							continue;
@@ -362,137 +362,137 @@ namespace GeometryConvert
 						double a = points[wrap_index(i - 1, points_number)].Y - points[i].Y;
 						double b = points[i].X - points[wrap_index(i - 1, points_number)].X;
 						double c = (0.0 - a) * points[wrap_index(i - 1, points_number)].X - b * points[wrap_index(i - 1, points_number)].Y;
-						double a2 = points[wrap_index(num6 - 1, points_number)].Y - points[num6].Y;
-						double b2 = points[num6].X - points[wrap_index(num6 - 1, points_number)].X;
-						double c2 = (0.0 - a2) * points[wrap_index(num6 - 1, points_number)].X - b2 * points[wrap_index(num6 - 1, points_number)].Y;
-						double num8 = det(a, b, a2, b2);
-						xYZ = new XYZ((0.0 - det(c, b, c2, b2)) / num8, (0.0 - det(a, c, a2, c2)) / num8, points[i].Z);
-						if (isSegmentInRoom(points[i], xYZ, room, points, points_number))
+						double a2 = points[wrap_index(candidate - 1, points_number)].Y - points[candidate].Y;
+						double b2 = points[candidate].X - points[wrap_index(candidate - 1, points_number)].X;
+						double c2 = (0.0 - a2) * points[wrap_index(candidate - 1, points_number)].X - b2 * points[wrap_index(candidate - 1, points_number)].Y;
+						double determinant = det(a, b, a2, b2);
+						cutPoint = new XYZ((0.0 - det(c, b, c2, b2)) / determinant, (0.0 - det(a, c, a2, c2)) / determinant, points[i].Z);
+						if (isSegmentInRoom(points[i], cutPoint, room, points, points_number))
 						{
-							bool flag5 = false;
-							// The cut from points[i] to xYZ is rejected if any other vertex lies
-							// on it. In that case a shorter cut to that vertex is expected to turn
-							// up through the collinear branch.
+							bool vertexOnCut = false;
+							// The cut from points[i] to cutPoint is rejected if any other vertex
+							// lies on it. In that case a shorter cut to that vertex is expected to
+							// turn up through the collinear branch.
 							for (int j = 0; j < points_number; j++)
 							{
-								if (j != i && j != wrap_index(num6 - 1, points_number) && j != num6 && point_in_segment(points[j], points[i], xYZ))
+								if (j != i && j != wrap_index(candidate - 1, points_number) && j != candidate && point_in_segment(points[j], points[i], cutPoint))
 								{
-									flag5 = true;
+									vertexOnCut = true;
 									break;
 								}
 							}
-							if (!flag5 && point_in_segment(xYZ, points[wrap_index(num6 - 1, points_number)], points[num6]))
+							if (!vertexOnCut && point_in_segment(cutPoint, points[wrap_index(candidate - 1, points_number)], points[candidate]))
 							{
-								// If the intersection lands within num of an existing vertex, that
-								// vertex is used as the cut end (flag2), so no near-duplicate
-								// point is inserted into the outline.
-								if (Math.Abs(points[wrap_index(num6 - 1, points_number)].X - xYZ.X) < num && Math.Abs(points[wrap_index(num6 - 1, points_number)].Y - xYZ.Y) < num)
+								// If the intersection lands within tolerance of an existing vertex,
+								// that vertex is used as the cut end (cutToVertex), so no
+								// near-duplicate point is inserted into the outline.
+								if (Math.Abs(points[wrap_index(candidate - 1, points_number)].X - cutPoint.X) < tolerance && Math.Abs(points[wrap_index(candidate - 1, points_number)].Y - cutPoint.Y) < tolerance)
 								{
-									flag2 = true;
-									num3 = wrap_index(num6 - 1, points_number);
+									cutToVertex = true;
+									cutVertex = wrap_index(candidate - 1, points_number);
 									break;
 								}
-								if (Math.Abs(points[num6].X - xYZ.X) < num && Math.Abs(points[num6].Y - xYZ.Y) < num)
+								if (Math.Abs(points[candidate].X - cutPoint.X) < tolerance && Math.Abs(points[candidate].Y - cutPoint.Y) < tolerance)
 								{
-									flag2 = true;
-									num3 = num6;
+									cutToVertex = true;
+									cutVertex = candidate;
 									break;
 								}
-								// A cut ending in the middle of an edge (flag3) adds xYZ as a new
-								// corner to both halves. num4 and num5 keep the endpoints of the
-								// edge that was hit.
-								flag3 = true;
-								num4 = wrap_index(num6 - 1, points_number);
-								num5 = num6;
+								// A cut ending in the middle of an edge (cutToEdge) adds cutPoint as
+								// a new corner to both halves. hitEdgeStart and hitEdgeEnd keep the
+								// endpoints of the edge that was hit.
+								cutToEdge = true;
+								hitEdgeStart = wrap_index(candidate - 1, points_number);
+								hitEdgeEnd = candidate;
 								break;
 							}
 						}
 					}
-					if (flag2)
+					if (cutToVertex)
 					{
 						aper1[aper_num] = points[i];
-						aper2[aper_num] = points[num3];
-						aperZ[aper_num] = upper_z2;
+						aper2[aper_num] = points[cutVertex];
+						aperZ[aper_num] = upper_z;
 						apertp[aper_num] = 2;
 						aper_num++;
-						// The forward half runs from i to num3 and the backward half runs from i
-						// back to num3, both inclusive, which is why each count has +1. Example:
-						// with 6 points, i = 1 and num3 = 4, the halves are 1,2,3,4 and 1,0,5,4,
-						// so 4 points each.
-						int num9 = wrap_index(num3 - i, points_number) + 1;
-						XYZ[] array = new XYZ[num9];
-						for (int k = 0; k < num9; k++)
+						// The forward half runs from i to cutVertex and the backward half runs
+						// from i back to cutVertex, both inclusive, which is why each count has
+						// +1. Example: with 6 points, i = 1 and cutVertex = 4, the halves are
+						// 1,2,3,4 and 1,0,5,4, so 4 points each.
+						int forwardCount = wrap_index(cutVertex - i, points_number) + 1;
+						XYZ[] forward = new XYZ[forwardCount];
+						for (int k = 0; k < forwardCount; k++)
 						{
-							array[k] = points[wrap_index(i + k, points_number)];
+							forward[k] = points[wrap_index(i + k, points_number)];
 						}
-						int num10 = wrap_index(i - num3, points_number) + 1;
-						XYZ[] array2 = new XYZ[num10];
-						for (int l = 0; l < num10; l++)
+						int backwardCount = wrap_index(i - cutVertex, points_number) + 1;
+						XYZ[] backward = new XYZ[backwardCount];
+						for (int l = 0; l < backwardCount; l++)
 						{
-							array2[l] = points[wrap_index(i - l, points_number)];
+							backward[l] = points[wrap_index(i - l, points_number)];
 						}
 						// Joining two pieces along a cut can leave straight-through vertices, and
 						// these are removed before recursion so that rectangles reach the
 						// four-point case.
-						points_on_line(array, ref num9);
-						points_on_line(array2, ref num10);
-						func_podel(array, num9, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z2, ref numITEM, ref TBox_ID, document, subElement19, box1, box2, box3, box4, boxID, TRoom_ID, ref box_num, boxLevel, levelId, TRoomID, apername, aperid);
-						func_podel(array2, num10, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z2, ref numITEM, ref TBox_ID, document, subElement19, box1, box2, box3, box4, boxID, TRoom_ID, ref box_num, boxLevel, levelId, TRoomID, apername, aperid);
+						points_on_line(forward, ref forwardCount);
+						points_on_line(backward, ref backwardCount);
+						split_into_boxes(forward, forwardCount, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z, ref numITEM, ref TBox_ID, xmlDocument, geomNode, box1, box2, box3, box4, boxID, boxRoomID, ref box_num, boxLevel, levelId, TRoomID, apername, aperid);
+						split_into_boxes(backward, backwardCount, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z, ref numITEM, ref TBox_ID, xmlDocument, geomNode, box1, box2, box3, box4, boxID, boxRoomID, ref box_num, boxLevel, levelId, TRoomID, apername, aperid);
 						// Only one cut is made per call; the recursion handles the rest of the
 						// reflex vertices.
 						break;
 					}
 					// No usable cut was found for this reflex vertex, so the method returns and
 					// nothing is emitted for this outline.
-					if (!flag3)
+					if (!cutToEdge)
 					{
 						return;
 					}
 					// If the new cut's end falls strictly inside an earlier cut, that earlier cut
-					// is split at xYZ. This keeps every aperture lying on a single box edge, which
-					// the box lookup at export needs in order to find both boxes.
+					// is split at cutPoint. This keeps every aperture lying on a single box edge,
+					// which the box lookup at export needs in order to find both boxes.
 					for (int m = 0; m < aper_num; m++)
 					{
-						if (point_in_segment(xYZ, aper1[m], aper2[m]) && !point_equals_point(xYZ, aper1[m]) && !point_equals_point(xYZ, aper2[m]))
+						if (point_in_segment(cutPoint, aper1[m], aper2[m]) && !point_equals_point(cutPoint, aper1[m]) && !point_equals_point(cutPoint, aper2[m]))
 						{
-							divide_aper_in_two(ref aper_num, aper1, aper2, aperZ, apertp, aper1[m], aper2[m], xYZ, upper_z2, apername, aperid);
+							divide_aper_in_two(ref aper_num, aper1, aper2, aperZ, apertp, aper1[m], aper2[m], cutPoint, upper_z, apername, aperid);
 							break;
 						}
 					}
 					aper1[aper_num] = points[i];
-					aper2[aper_num] = xYZ;
-					aperZ[aper_num] = upper_z2;
+					aper2[aper_num] = cutPoint;
+					aperZ[aper_num] = upper_z;
 					apertp[aper_num] = 2;
 					aper_num++;
-					int num11 = wrap_index(num5 - i, points_number) + 1;
-					XYZ[] array3 = new XYZ[num11];
-					for (int n = 0; n < num11 - 1; n++)
+					int forwardToPointCount = wrap_index(hitEdgeEnd - i, points_number) + 1;
+					XYZ[] forwardToPoint = new XYZ[forwardToPointCount];
+					for (int n = 0; n < forwardToPointCount - 1; n++)
 					{
-						array3[n] = points[wrap_index(i + n, points_number)];
+						forwardToPoint[n] = points[wrap_index(i + n, points_number)];
 					}
-					array3[num11 - 1] = xYZ;
-					int num12 = wrap_index(i - num4, points_number) + 1;
-					XYZ[] array4 = new XYZ[num12];
-					for (int num13 = 0; num13 < num12 - 1; num13++)
+					forwardToPoint[forwardToPointCount - 1] = cutPoint;
+					int backwardToPointCount = wrap_index(i - hitEdgeStart, points_number) + 1;
+					XYZ[] backwardToPoint = new XYZ[backwardToPointCount];
+					for (int k = 0; k < backwardToPointCount - 1; k++)
 					{
-						array4[num13] = points[wrap_index(i - num13, points_number)];
+						backwardToPoint[k] = points[wrap_index(i - k, points_number)];
 					}
-					array4[num12 - 1] = xYZ;
-					points_on_line(array3, ref num11);
-					points_on_line(array4, ref num12);
-					func_podel(array3, num11, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z2, ref numITEM, ref TBox_ID, document, subElement19, box1, box2, box3, box4, boxID, TRoom_ID, ref box_num, boxLevel, levelId, TRoomID, apername, aperid);
-					func_podel(array4, num12, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z2, ref numITEM, ref TBox_ID, document, subElement19, box1, box2, box3, box4, boxID, TRoom_ID, ref box_num, boxLevel, levelId, TRoomID, apername, aperid);
+					backwardToPoint[backwardToPointCount - 1] = cutPoint;
+					points_on_line(forwardToPoint, ref forwardToPointCount);
+					points_on_line(backwardToPoint, ref backwardToPointCount);
+					split_into_boxes(forwardToPoint, forwardToPointCount, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z, ref numITEM, ref TBox_ID, xmlDocument, geomNode, box1, box2, box3, box4, boxID, boxRoomID, ref box_num, boxLevel, levelId, TRoomID, apername, aperid);
+					split_into_boxes(backwardToPoint, backwardToPointCount, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z, ref numITEM, ref TBox_ID, xmlDocument, geomNode, box1, box2, box3, box4, boxID, boxRoomID, ref box_num, boxLevel, levelId, TRoomID, apername, aperid);
 					break;
 				}
 				return;
 			}
 			if (points_number == 4)
 			{
-				createITEM(ref numITEM, ref TBox_ID, points[0], points[1], points[2], points[3], upper_z2, document, subElement19, box1, box2, box3, box4, boxID, TRoom_ID, ref box_num, boxLevel, levelId, TRoomID);
+				createITEM(ref numITEM, ref TBox_ID, points[0], points[1], points[2], points[3], upper_z, xmlDocument, geomNode, box1, box2, box3, box4, boxID, boxRoomID, ref box_num, boxLevel, levelId, TRoomID);
 			}
 			else if (points_number == 3)
 			{
-				createITEM(ref numITEM, ref TBox_ID, points[0], points[1], (points[1] + points[2]) / 2.0, points[2], upper_z2, document, subElement19, box1, box2, box3, box4, boxID, TRoom_ID, ref box_num, boxLevel, levelId, TRoomID);
+				createITEM(ref numITEM, ref TBox_ID, points[0], points[1], (points[1] + points[2]) / 2.0, points[2], upper_z, xmlDocument, geomNode, box1, box2, box3, box4, boxID, boxRoomID, ref box_num, boxLevel, levelId, TRoomID);
 			}
 		}
 
@@ -716,52 +716,52 @@ namespace GeometryConvert
 		/// DOWNXYZ keeps each corner's own Z and UPXYZ uses z for all four. Commas are replaced
 		/// with dots so that decimal-comma cultures still write dot decimals.
 		/// </summary>
-		private void createITEM(ref int numITEM, ref int TBox_ID, XYZ p1, XYZ p2, XYZ p3, XYZ p4, double z, XmlDocument document, XmlNode subElement19, XYZ[] box1, XYZ[] box2, XYZ[] box3, XYZ[] box4, int[] boxID, int[] TRoom_ID, ref int box_num, ElementId[] boxLevel, ElementId levelId, int TRoomID)
+		private void createITEM(ref int numITEM, ref int TBox_ID, XYZ p1, XYZ p2, XYZ p3, XYZ p4, double z, XmlDocument xmlDocument, XmlNode geomNode, XYZ[] box1, XYZ[] box2, XYZ[] box3, XYZ[] box4, int[] boxID, int[] boxRoomID, ref int box_num, ElementId[] boxLevel, ElementId levelId, int TRoomID)
 		{
 			numITEM++;
-			XmlNode xmlNode = document.CreateElement("ITEM" + numITEM);
-			subElement19.AppendChild(xmlNode);
-			XmlNode xmlNode2 = document.CreateElement("CLASSNAME");
-			xmlNode2.InnerText = "THexagedron";
-			xmlNode.AppendChild(xmlNode2);
+			XmlNode itemNode = xmlDocument.CreateElement("ITEM" + numITEM);
+			geomNode.AppendChild(itemNode);
+			XmlNode classNameNode = xmlDocument.CreateElement("CLASSNAME");
+			classNameNode.InnerText = "THexagedron";
+			itemNode.AppendChild(classNameNode);
 			TBox_ID++;
-			XmlNode xmlNode3 = document.CreateElement("ID");
-			xmlNode3.InnerText = TBox_ID.ToString();
-			xmlNode.AppendChild(xmlNode3);
+			XmlNode idNode = xmlDocument.CreateElement("ID");
+			idNode.InnerText = TBox_ID.ToString();
+			itemNode.AppendChild(idNode);
 			box1[box_num] = p1;
 			box2[box_num] = p2;
 			box3[box_num] = p3;
 			box4[box_num] = p4;
 			boxLevel[box_num] = levelId;
 			boxID[box_num] = TBox_ID;
-			TRoom_ID[box_num] = TRoomID;
+			boxRoomID[box_num] = TRoomID;
 			box_num++;
-			XmlNode xmlNode4 = document.CreateElement("TP");
-			xmlNode4.InnerText = "0";
-			xmlNode.AppendChild(xmlNode4);
-			XmlNode xmlNode5 = document.CreateElement("NAME");
-			xmlNode5.InnerText = "Блок_" + TBox_ID;
-			xmlNode.AppendChild(xmlNode5);
+			XmlNode tpNode = xmlDocument.CreateElement("TP");
+			tpNode.InnerText = "0";
+			itemNode.AppendChild(tpNode);
+			XmlNode nameNode = xmlDocument.CreateElement("NAME");
+			nameNode.InnerText = "Блок_" + TBox_ID;
+			itemNode.AppendChild(nameNode);
 			p1 /= FeetPerMeter;
 			p2 /= FeetPerMeter;
 			p3 /= FeetPerMeter;
 			p4 /= FeetPerMeter;
-			XmlNode xmlNode6 = document.CreateElement("DOWNXYZ");
-			string text = "";
-			text = text + Math.Round(p1.X, 8) + " " + Math.Round(p1.Y, 8) + " " + Math.Round(p1.Z, 8);
-			text = text + " " + Math.Round(p2.X, 8) + " " + Math.Round(p2.Y, 8) + " " + Math.Round(p2.Z, 8);
-			text = text + " " + Math.Round(p3.X, 8) + " " + Math.Round(p3.Y, 8) + " " + Math.Round(p3.Z, 8);
-			text = text + " " + Math.Round(p4.X, 8) + " " + Math.Round(p4.Y, 8) + " " + Math.Round(p4.Z, 8);
-			xmlNode6.InnerText = text.Replace(",", ".");
-			xmlNode.AppendChild(xmlNode6);
-			XmlNode xmlNode7 = document.CreateElement("UPXYZ");
-			string text2 = "";
-			text2 = text2 + Math.Round(p1.X, 8) + " " + Math.Round(p1.Y, 8) + " " + Math.Round(z / FeetPerMeter, 8);
-			text2 = text2 + " " + Math.Round(p2.X, 8) + " " + Math.Round(p2.Y, 8) + " " + Math.Round(z / FeetPerMeter, 8);
-			text2 = text2 + " " + Math.Round(p3.X, 8) + " " + Math.Round(p3.Y, 8) + " " + Math.Round(z / FeetPerMeter, 8);
-			text2 = text2 + " " + Math.Round(p4.X, 8) + " " + Math.Round(p4.Y, 8) + " " + Math.Round(z / FeetPerMeter, 8);
-			xmlNode7.InnerText = text2.Replace(",", ".");
-			xmlNode.AppendChild(xmlNode7);
+			XmlNode downNode = xmlDocument.CreateElement("DOWNXYZ");
+			string downText = "";
+			downText = downText + Math.Round(p1.X, 8) + " " + Math.Round(p1.Y, 8) + " " + Math.Round(p1.Z, 8);
+			downText = downText + " " + Math.Round(p2.X, 8) + " " + Math.Round(p2.Y, 8) + " " + Math.Round(p2.Z, 8);
+			downText = downText + " " + Math.Round(p3.X, 8) + " " + Math.Round(p3.Y, 8) + " " + Math.Round(p3.Z, 8);
+			downText = downText + " " + Math.Round(p4.X, 8) + " " + Math.Round(p4.Y, 8) + " " + Math.Round(p4.Z, 8);
+			downNode.InnerText = downText.Replace(",", ".");
+			itemNode.AppendChild(downNode);
+			XmlNode upNode = xmlDocument.CreateElement("UPXYZ");
+			string upText = "";
+			upText = upText + Math.Round(p1.X, 8) + " " + Math.Round(p1.Y, 8) + " " + Math.Round(z / FeetPerMeter, 8);
+			upText = upText + " " + Math.Round(p2.X, 8) + " " + Math.Round(p2.Y, 8) + " " + Math.Round(z / FeetPerMeter, 8);
+			upText = upText + " " + Math.Round(p3.X, 8) + " " + Math.Round(p3.Y, 8) + " " + Math.Round(z / FeetPerMeter, 8);
+			upText = upText + " " + Math.Round(p4.X, 8) + " " + Math.Round(p4.Y, 8) + " " + Math.Round(z / FeetPerMeter, 8);
+			upNode.InnerText = upText.Replace(",", ".");
+			itemNode.AppendChild(upNode);
 		}
 
 		private void copy_points(XYZ[] points_source, XYZ[] points_dest, ref int points_source_number, ref int points_dest_number)
@@ -1099,7 +1099,7 @@ namespace GeometryConvert
 					}
 					// numITEM starts at -1 so the first box is ITEM0 and Count is numITEM + 1.
 					int numITEM = -1;
-					func_podel(points, points_number2, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z, ref numITEM, ref TBox_ID, xmlDocument, xmlNode20, box1, box2, box3, box4, boxID, boxRoomID, ref box_num, boxLevel, level.Id, room.Id.IntegerValue, apername, aperid);
+					split_into_boxes(points, points_number2, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z, ref numITEM, ref TBox_ID, xmlDocument, xmlNode20, box1, box2, box3, box4, boxID, boxRoomID, ref box_num, boxLevel, level.Id, room.Id.IntegerValue, apername, aperid);
 					boundarySegments = room.GetBoundarySegments(new SpatialElementBoundaryOptions());
 					if (boundarySegments != null)
 					{
