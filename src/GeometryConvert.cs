@@ -799,7 +799,7 @@ namespace GeometryConvert
 		/// file. The box arrays live for the whole export because apertures are matched against
 		/// them per level.
 		/// </summary>
-		private void createXML(string pathToXml, Document document2)
+		private void createXML(string pathToXml, Document document)
 		{
 			if (File.Exists(pathToXml))
 			{
@@ -815,8 +815,8 @@ namespace GeometryConvert
 			}
 			XmlDocument xmlDocument = new XmlDocument();
 			xmlDocument.Load(pathToXml);
-			XmlNode xmlNode = xmlDocument.CreateElement("ROOT");
-			xmlDocument.DocumentElement.AppendChild(xmlNode);
+			XmlNode rootNode = xmlDocument.CreateElement("ROOT");
+			xmlDocument.DocumentElement.AppendChild(rootNode);
 			XYZ[] box1 = new XYZ[1000000];
 			XYZ[] box2 = new XYZ[1000000];
 			XYZ[] box3 = new XYZ[1000000];
@@ -826,22 +826,22 @@ namespace GeometryConvert
 			ElementId[] boxLevel = new ElementId[1000000];
 			int box_num = 0;
 			int TBox_ID = 0;
-			XmlNode xmlNode2 = xmlDocument.CreateElement("BUILDING");
-			xmlNode.AppendChild(xmlNode2);
-			XmlNode xmlNode3 = xmlDocument.CreateElement("CLASSNAME");
-			xmlNode3.InnerText = "TBuilding";
-			xmlNode2.AppendChild(xmlNode3);
-			XmlNode xmlNode4 = xmlDocument.CreateElement("ID");
-			xmlNode4.InnerText = "4";
-			xmlNode2.AppendChild(xmlNode4);
-			XmlNode xmlNode5 = xmlDocument.CreateElement("TP");
-			xmlNode5.InnerText = "4";
-			xmlNode2.AppendChild(xmlNode5);
-			XmlNode xmlNode6 = xmlDocument.CreateElement("NAME");
-			xmlNode6.InnerText = "Здание";
-			xmlNode2.AppendChild(xmlNode6);
-			XmlNode xmlNode7 = xmlDocument.CreateElement("FLOORLIST");
-			xmlNode2.AppendChild(xmlNode7);
+			XmlNode buildingNode = xmlDocument.CreateElement("BUILDING");
+			rootNode.AppendChild(buildingNode);
+			XmlNode buildingClassNameNode = xmlDocument.CreateElement("CLASSNAME");
+			buildingClassNameNode.InnerText = "TBuilding";
+			buildingNode.AppendChild(buildingClassNameNode);
+			XmlNode buildingIdNode = xmlDocument.CreateElement("ID");
+			buildingIdNode.InnerText = "4";
+			buildingNode.AppendChild(buildingIdNode);
+			XmlNode buildingTpNode = xmlDocument.CreateElement("TP");
+			buildingTpNode.InnerText = "4";
+			buildingNode.AppendChild(buildingTpNode);
+			XmlNode buildingNameNode = xmlDocument.CreateElement("NAME");
+			buildingNameNode.InnerText = "Здание";
+			buildingNode.AppendChild(buildingNameNode);
+			XmlNode floorListNode = xmlDocument.CreateElement("FLOORLIST");
+			buildingNode.AppendChild(floorListNode);
 			form = new Form();
 			form.Size = new Size(344, 480);
 			form.Text = "Converting Data";
@@ -866,11 +866,11 @@ namespace GeometryConvert
 			button.Parent = form;
 			button.Click += okButton_Click;
 			int levelCount = 0;
-			FilteredElementCollector levelCollector = new FilteredElementCollector(document2);
+			FilteredElementCollector levelCollector = new FilteredElementCollector(document);
 			levelCollector.OfClass(typeof(Level));
-			foreach (Element item in levelCollector.ToElements())
+			foreach (Element levelElement in levelCollector.ToElements())
 			{
-				Level listLevel = item as Level;
+				Level listLevel = levelElement as Level;
 				if (listLevel != null)
 				{
 					levelCount++;
@@ -883,36 +883,36 @@ namespace GeometryConvert
 			form.ShowDialog();
 			StringBuilder stringBuilder = new StringBuilder();
 			int floorNumber = 0;
-			FilteredElementCollector floorCollector = new FilteredElementCollector(document2);
+			FilteredElementCollector floorCollector = new FilteredElementCollector(document);
 			floorCollector.OfClass(typeof(Level));
-			foreach (Element item2 in floorCollector.ToElements())
+			foreach (Element levelElement in floorCollector.ToElements())
 			{
-				Level level = item2 as Level;
+				Level level = levelElement as Level;
 				if (level == null || !checkedListBox.CheckedItems.Contains(level.Name))
 				{
 					continue;
 				}
 				stringBuilder.Append("\nLevel Name: " + level.Name);
-				XmlNode xmlNode8 = xmlDocument.CreateElement("ITEM" + floorNumber);
-				xmlNode7.AppendChild(xmlNode8);
-				XmlNode xmlNode9 = xmlDocument.CreateElement("CLASSNAME");
-				xmlNode9.InnerText = "TFloor";
-				xmlNode8.AppendChild(xmlNode9);
-				XmlNode xmlNode10 = xmlDocument.CreateElement("ID");
-				xmlNode10.InnerText = level.Id.ToString();
-				xmlNode8.AppendChild(xmlNode10);
-				XmlNode xmlNode11 = xmlDocument.CreateElement("TP");
-				xmlNode11.InnerText = "0";
-				xmlNode8.AppendChild(xmlNode11);
-				XmlNode xmlNode12 = xmlDocument.CreateElement("NAME");
-				xmlNode12.InnerText = level.Name;
-				xmlNode8.AppendChild(xmlNode12);
+				XmlNode floorNode = xmlDocument.CreateElement("ITEM" + floorNumber);
+				floorListNode.AppendChild(floorNode);
+				XmlNode floorClassNameNode = xmlDocument.CreateElement("CLASSNAME");
+				floorClassNameNode.InnerText = "TFloor";
+				floorNode.AppendChild(floorClassNameNode);
+				XmlNode floorIdNode = xmlDocument.CreateElement("ID");
+				floorIdNode.InnerText = level.Id.ToString();
+				floorNode.AppendChild(floorIdNode);
+				XmlNode floorTpNode = xmlDocument.CreateElement("TP");
+				floorTpNode.InnerText = "0";
+				floorNode.AppendChild(floorTpNode);
+				XmlNode floorNameNode = xmlDocument.CreateElement("NAME");
+				floorNameNode.InnerText = level.Name;
+				floorNode.AppendChild(floorNameNode);
 				floorNumber++;
-				XmlNode xmlNode13 = xmlDocument.CreateElement("NUMBER");
-				xmlNode13.InnerText = floorNumber.ToString();
-				xmlNode8.AppendChild(xmlNode13);
-				XmlNode xmlNode14 = xmlDocument.CreateElement("ROOMLIST");
-				xmlNode8.AppendChild(xmlNode14);
+				XmlNode floorNumberNode = xmlDocument.CreateElement("NUMBER");
+				floorNumberNode.InnerText = floorNumber.ToString();
+				floorNode.AppendChild(floorNumberNode);
+				XmlNode roomListNode = xmlDocument.CreateElement("ROOMLIST");
+				floorNode.AppendChild(roomListNode);
 				int roomNumber = 0;
 				// Aperture arrays are reset for each level, so aperture indices and the exported
 				// APERTURELIST are per floor.
@@ -923,13 +923,13 @@ namespace GeometryConvert
 				string[] apername = new string[10000000];
 				int[] aperid = new int[10000000];
 				int aper_num = 0;
-				FilteredElementCollector roomCollector = new FilteredElementCollector(document2);
+				FilteredElementCollector roomCollector = new FilteredElementCollector(document);
 				roomCollector.OfCategory(BuiltInCategory.OST_Rooms);
 				Room room = null;
 				double minZ = 1000000.0;
-				foreach (Element item3 in roomCollector)
+				foreach (Element roomElement in roomCollector)
 				{
-					room = item3 as Room;
+					room = roomElement as Room;
 					if (room.LevelId != level.Id)
 					{
 						continue;
@@ -938,11 +938,11 @@ namespace GeometryConvert
 					IList<IList<BoundarySegment>> boundarySegments = room.GetBoundarySegments(new SpatialElementBoundaryOptions());
 					if (boundarySegments != null)
 					{
-						foreach (IList<BoundarySegment> item4 in boundarySegments)
+						foreach (IList<BoundarySegment> segmentList in boundarySegments)
 						{
-							foreach (BoundarySegment item5 in item4)
+							foreach (BoundarySegment segment in segmentList)
 							{
-								Element boundaryElement = document2.GetElement(item5.ElementId);
+								Element boundaryElement = document.GetElement(segment.ElementId);
 								// Both branches reserve two slots per boundary segment, which is
 								// the most the ring assembly below can store.
 								if (!(boundaryElement is ModelLine))
@@ -962,111 +962,110 @@ namespace GeometryConvert
 					{
 						continue;
 					}
-					XmlNode xmlNode15 = xmlDocument.CreateElement("ITEM" + roomNumber);
-					xmlNode14.AppendChild(xmlNode15);
+					XmlNode roomNode = xmlDocument.CreateElement("ITEM" + roomNumber);
+					roomListNode.AppendChild(roomNode);
 					roomNumber++;
-					XmlNode xmlNode16 = xmlDocument.CreateElement("CLASSNAME");
-					xmlNode16.InnerText = "TRoom";
-					xmlNode15.AppendChild(xmlNode16);
-					XmlNode xmlNode17 = xmlDocument.CreateElement("ID");
-					xmlNode17.InnerText = room.Id.ToString();
-					xmlNode15.AppendChild(xmlNode17);
-					XmlNode xmlNode18 = xmlDocument.CreateElement("TP");
-					xmlNode18.InnerText = "0";
-					xmlNode15.AppendChild(xmlNode18);
-					XmlNode xmlNode19 = xmlDocument.CreateElement("NAME");
-					xmlNode19.InnerText = room.Name;
-					xmlNode15.AppendChild(xmlNode19);
-					XmlNode xmlNode20 = xmlDocument.CreateElement("GEOM");
-					xmlNode15.AppendChild(xmlNode20);
+					XmlNode roomClassNameNode = xmlDocument.CreateElement("CLASSNAME");
+					roomClassNameNode.InnerText = "TRoom";
+					roomNode.AppendChild(roomClassNameNode);
+					XmlNode roomIdNode = xmlDocument.CreateElement("ID");
+					roomIdNode.InnerText = room.Id.ToString();
+					roomNode.AppendChild(roomIdNode);
+					XmlNode roomTpNode = xmlDocument.CreateElement("TP");
+					roomTpNode.InnerText = "0";
+					roomNode.AppendChild(roomTpNode);
+					XmlNode roomNameNode = xmlDocument.CreateElement("NAME");
+					roomNameNode.InnerText = room.Name;
+					roomNode.AppendChild(roomNameNode);
+					XmlNode geomNode = xmlDocument.CreateElement("GEOM");
+					roomNode.AppendChild(geomNode);
 					XYZ[] points = new XYZ[segmentCount];
 					int points_number = 0;
-					int points_number2 = 0;
 					if (boundarySegments != null)
 					{
-						foreach (IList<BoundarySegment> item6 in boundarySegments)
+						foreach (IList<BoundarySegment> segmentList in boundarySegments)
 						{
-							foreach (BoundarySegment item7 in item6)
+							foreach (BoundarySegment segment in segmentList)
 							{
-								document2.GetElement(item7.ElementId);
-								XYZ endPoint = item7.GetCurve().GetEndPoint(0);
-								XYZ endPoint2 = item7.GetCurve().GetEndPoint(1);
+								document.GetElement(segment.ElementId);
+								XYZ startPoint = segment.GetCurve().GetEndPoint(0);
+								XYZ endPoint = segment.GetCurve().GetEndPoint(1);
 								// Builds one point ring from segments that may come in any order.
 								// An endpoint already in the ring gets the other endpoint inserted
 								// next to it, unless that neighbour is already present. Segments
 								// touching nothing are appended as a new pair.
-								if (points_number2 == 0)
+								if (points_number == 0)
 								{
-									points[points_number2] = endPoint;
-									points_number2++;
-									points[points_number2] = endPoint2;
-									points_number2++;
+									points[points_number] = startPoint;
+									points_number++;
+									points[points_number] = endPoint;
+									points_number++;
 									continue;
 								}
 								bool flag = false;
-								for (int j = 0; j < points_number2; j++)
+								for (int j = 0; j < points_number; j++)
 								{
-									if (!point_equals_point(points[j], endPoint))
+									if (!point_equals_point(points[j], startPoint))
 									{
 										continue;
 									}
 									flag = true;
-									if (j + 1 < points_number2 && j - 1 > -1 && (point_equals_point(points[j + 1], endPoint2) || point_equals_point(points[j - 1], endPoint2)))
+									if (j + 1 < points_number && j - 1 > -1 && (point_equals_point(points[j + 1], endPoint) || point_equals_point(points[j - 1], endPoint)))
 									{
 										break;
 									}
-									if (j < points_number2 - 1)
+									if (j < points_number - 1)
 									{
-										for (int k = points_number2; k > j + 1; k--)
+										for (int k = points_number; k > j + 1; k--)
 										{
 											points[k] = points[k - 1];
 										}
-										points[j + 1] = endPoint2;
-										points_number2++;
+										points[j + 1] = endPoint;
+										points_number++;
 									}
 									else
 									{
-										points[points_number2] = endPoint2;
-										points_number2++;
+										points[points_number] = endPoint;
+										points_number++;
 									}
 									break;
 								}
 								if (!flag)
 								{
-									for (int j = 0; j < points_number2; j++)
+									for (int j = 0; j < points_number; j++)
 									{
-										if (!point_equals_point(points[j], endPoint2))
+										if (!point_equals_point(points[j], endPoint))
 										{
 											continue;
 										}
 										flag = true;
-										if (j + 1 < points_number2 && j - 1 > -1 && (point_equals_point(points[j + 1], endPoint) || point_equals_point(points[j - 1], endPoint)))
+										if (j + 1 < points_number && j - 1 > -1 && (point_equals_point(points[j + 1], startPoint) || point_equals_point(points[j - 1], startPoint)))
 										{
 											break;
 										}
-										if (j < points_number2 - 1)
+										if (j < points_number - 1)
 										{
-											for (int k = points_number2; k > j + 1; k--)
+											for (int k = points_number; k > j + 1; k--)
 											{
 												points[k] = points[k - 1];
 											}
-											points[j + 1] = endPoint;
-											points_number2++;
+											points[j + 1] = startPoint;
+											points_number++;
 										}
 										else
 										{
-											points[points_number2] = endPoint;
-											points_number2++;
+											points[points_number] = startPoint;
+											points_number++;
 										}
 										break;
 									}
 								}
 								if (!flag)
 								{
-									points[points_number2] = endPoint;
-									points_number2++;
-									points[points_number2] = endPoint2;
-									points_number2++;
+									points[points_number] = startPoint;
+									points_number++;
+									points[points_number] = endPoint;
+									points_number++;
 								}
 							}
 							// Only the first loop, the outer boundary, makes the ring; inner loops
@@ -1075,11 +1074,10 @@ namespace GeometryConvert
 						}
 					}
 					// The closing point repeats the first, so it is dropped to leave an open ring.
-					if (point_equals_point(points[points_number2 - 1], points[0]))
+					if (point_equals_point(points[points_number - 1], points[0]))
 					{
-						points_number2--;
+						points_number--;
 					}
-					points_number = points_number2;
 					for (int j = 0; j < points_number; j++)
 					{
 						if (points[j].Z < minZ)
@@ -1087,10 +1085,10 @@ namespace GeometryConvert
 							minZ = points[j].Z;
 						}
 					}
-					points_on_line(points, ref points_number2);
-					XYZ[] pointsCopy = new XYZ[points_number2];
-					int points_dest_number = points_number2;
-					copy_points(points, pointsCopy, ref points_number2, ref points_dest_number);
+					points_on_line(points, ref points_number);
+					XYZ[] pointsCopy = new XYZ[points_number];
+					int points_dest_number = points_number;
+					copy_points(points, pointsCopy, ref points_number, ref points_dest_number);
 					BoundingBoxXYZ boundingBoxXYZ = room.get_BoundingBox(null);
 					double upper_z = 0.0;
 					if (boundingBoxXYZ != null)
@@ -1099,7 +1097,7 @@ namespace GeometryConvert
 					}
 					// numITEM starts at -1 so the first box is ITEM0 and Count is numITEM + 1.
 					int numITEM = -1;
-					split_into_boxes(points, points_number2, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z, ref numITEM, ref TBox_ID, xmlDocument, xmlNode20, box1, box2, box3, box4, boxID, boxRoomID, ref box_num, boxLevel, level.Id, room.Id.IntegerValue, apername, aperid);
+					split_into_boxes(points, points_number, room, ref aper_num, aper1, aper2, aperZ, apertp, upper_z, ref numITEM, ref TBox_ID, xmlDocument, geomNode, box1, box2, box3, box4, boxID, boxRoomID, ref box_num, boxLevel, level.Id, room.Id.IntegerValue, apername, aperid);
 					boundarySegments = room.GetBoundarySegments(new SpatialElementBoundaryOptions());
 					if (boundarySegments != null)
 					{
@@ -1107,7 +1105,7 @@ namespace GeometryConvert
 						{
 							foreach (BoundarySegment segment in segmentList)
 							{
-								Wall wall = document2.GetElement(segment.ElementId) as Wall;
+								Wall wall = document.GetElement(segment.ElementId) as Wall;
 								if (wall == null)
 								{
 									continue;
@@ -1123,7 +1121,7 @@ namespace GeometryConvert
 								Curve outerSide = wallCurve.Curve.CreateOffset(wallWidth / 2.0, normal);
 								foreach (ElementId insertId in wall.FindInserts(true, true, true, true))
 								{
-									Element insert = document2.GetElement(insertId);
+									Element insert = document.GetElement(insertId);
 									if (insert.LevelId != level.Id)
 									{
 										continue;
@@ -1201,7 +1199,7 @@ namespace GeometryConvert
 													// Adds a wall-thickness box spanning the inner and
 													// outer opening lines, so the door aperture links
 													// the box beyond innerSide to this box.
-													createITEM(ref numITEM, ref TBox_ID, doorStart, doorEnd, innerEnd, innerStart, upper_z, xmlDocument, xmlNode20, box1, box2, box3, box4, boxID, boxRoomID, ref box_num, boxLevel, level.Id, room.Id.IntegerValue);
+													createITEM(ref numITEM, ref TBox_ID, doorStart, doorEnd, innerEnd, innerStart, upper_z, xmlDocument, geomNode, box1, box2, box3, box4, boxID, boxRoomID, ref box_num, boxLevel, level.Id, room.Id.IntegerValue);
 													// The door is added here unless a room on innerSide
 													// added it, so with no room there it is an exit.
 													if (!aperture_exists(innerStart, innerEnd, aper1, aper2, aper_num))
@@ -1303,37 +1301,37 @@ namespace GeometryConvert
 							}
 						}
 					}
-					XmlNode xmlNode21 = xmlDocument.CreateElement("Count");
-					xmlNode21.InnerText = (numITEM + 1).ToString();
-					xmlNode20.AppendChild(xmlNode21);
-					XmlNode xmlNode22 = xmlDocument.CreateElement("FIRELOAD");
-					xmlNode22.InnerText = "0";
-					xmlNode15.AppendChild(xmlNode22);
-					XmlNode xmlNode23 = xmlDocument.CreateElement("MASS");
-					xmlNode23.InnerText = "0";
-					xmlNode15.AppendChild(xmlNode23);
-					XmlNode xmlNode24 = xmlDocument.CreateElement("CHSIZE");
-					xmlNode24.InnerText = "0";
-					xmlNode15.AppendChild(xmlNode24);
+					XmlNode geomCountNode = xmlDocument.CreateElement("Count");
+					geomCountNode.InnerText = (numITEM + 1).ToString();
+					geomNode.AppendChild(geomCountNode);
+					XmlNode fireLoadNode = xmlDocument.CreateElement("FIRELOAD");
+					fireLoadNode.InnerText = "0";
+					roomNode.AppendChild(fireLoadNode);
+					XmlNode massNode = xmlDocument.CreateElement("MASS");
+					massNode.InnerText = "0";
+					roomNode.AppendChild(massNode);
+					XmlNode chSizeNode = xmlDocument.CreateElement("CHSIZE");
+					chSizeNode.InnerText = "0";
+					roomNode.AppendChild(chSizeNode);
 				}
-				XmlNode xmlNode25 = xmlDocument.CreateElement("Count");
-				xmlNode25.InnerText = roomNumber.ToString();
-				xmlNode14.AppendChild(xmlNode25);
-				XmlNode xmlNode26 = xmlDocument.CreateElement("APERTURELIST");
-				xmlNode8.AppendChild(xmlNode26);
+				XmlNode roomCountNode = xmlDocument.CreateElement("Count");
+				roomCountNode.InnerText = roomNumber.ToString();
+				roomListNode.AppendChild(roomCountNode);
+				XmlNode apertureListNode = xmlDocument.CreateElement("APERTURELIST");
+				floorNode.AppendChild(apertureListNode);
 				int apertureNumber = 0;
 				for (int i = 0; i < aper_num; i++)
 				{
-					XmlNode xmlNode27 = xmlDocument.CreateElement("ITEM" + apertureNumber);
-					xmlNode26.AppendChild(xmlNode27);
+					XmlNode apertureNode = xmlDocument.CreateElement("ITEM" + apertureNumber);
+					apertureListNode.AppendChild(apertureNode);
 					apertureNumber++;
-					XmlNode xmlNode28 = xmlDocument.CreateElement("CLASSNAME");
-					xmlNode28.InnerText = "TAperture";
-					xmlNode27.AppendChild(xmlNode28);
+					XmlNode apertureClassNameNode = xmlDocument.CreateElement("CLASSNAME");
+					apertureClassNameNode.InnerText = "TAperture";
+					apertureNode.AppendChild(apertureClassNameNode);
 					TBox_ID++;
-					XmlNode xmlNode29 = xmlDocument.CreateElement("ID");
-					xmlNode29.InnerText = TBox_ID.ToString();
-					xmlNode27.AppendChild(xmlNode29);
+					XmlNode apertureIdNode = xmlDocument.CreateElement("ID");
+					apertureIdNode.InnerText = TBox_ID.ToString();
+					apertureNode.AppendChild(apertureIdNode);
 					int firstBox = 0;
 					int secondBox = 0;
 					for (int j = 0; j < box_num; j++)
@@ -1359,94 +1357,94 @@ namespace GeometryConvert
 					{
 						apertp[i] = 3;
 					}
-					XmlNode xmlNode30 = xmlDocument.CreateElement("TP");
-					xmlNode30.InnerText = apertp[i].ToString();
-					xmlNode27.AppendChild(xmlNode30);
+					XmlNode apertureTpNode = xmlDocument.CreateElement("TP");
+					apertureTpNode.InnerText = apertp[i].ToString();
+					apertureNode.AppendChild(apertureTpNode);
 					if (apertp[i] == 2)
 					{
-						XmlNode xmlNode31 = xmlDocument.CreateElement("NAME");
-						xmlNode31.InnerText = "Проем_" + TBox_ID;
-						xmlNode27.AppendChild(xmlNode31);
+						XmlNode cutNameNode = xmlDocument.CreateElement("NAME");
+						cutNameNode.InnerText = "Проем_" + TBox_ID;
+						apertureNode.AppendChild(cutNameNode);
 					}
 					else
 					{
-						XmlNode xmlNode32 = xmlDocument.CreateElement("NAME");
-						xmlNode32.InnerText = apername[i] + "_" + aperid[i] + "_" + TBox_ID;
-						xmlNode27.AppendChild(xmlNode32);
+						XmlNode apertureNameNode = xmlDocument.CreateElement("NAME");
+						apertureNameNode.InnerText = apername[i] + "_" + aperid[i] + "_" + TBox_ID;
+						apertureNode.AppendChild(apertureNameNode);
 					}
-					XmlNode xmlNode33 = xmlDocument.CreateElement("P1X");
-					xmlNode33.InnerText = Math.Round(aper1[i].X / FeetPerMeter, 8).ToString().Replace(",", ".");
-					xmlNode27.AppendChild(xmlNode33);
-					XmlNode xmlNode34 = xmlDocument.CreateElement("P1Y");
-					xmlNode34.InnerText = Math.Round(aper1[i].Y / FeetPerMeter, 8).ToString().Replace(",", ".");
-					xmlNode27.AppendChild(xmlNode34);
-					XmlNode xmlNode35 = xmlDocument.CreateElement("P1Z");
-					xmlNode35.InnerText = Math.Round(aper1[i].Z / FeetPerMeter, 8).ToString().Replace(",", ".");
-					xmlNode27.AppendChild(xmlNode35);
-					XmlNode xmlNode36 = xmlDocument.CreateElement("P2X");
-					xmlNode36.InnerText = Math.Round(aper2[i].X / FeetPerMeter, 8).ToString().Replace(",", ".");
-					xmlNode27.AppendChild(xmlNode36);
-					XmlNode xmlNode37 = xmlDocument.CreateElement("P2Y");
-					xmlNode37.InnerText = Math.Round(aper2[i].Y / FeetPerMeter, 8).ToString().Replace(",", ".");
-					xmlNode27.AppendChild(xmlNode37);
-					XmlNode xmlNode38 = xmlDocument.CreateElement("P2Z");
+					XmlNode p1xNode = xmlDocument.CreateElement("P1X");
+					p1xNode.InnerText = Math.Round(aper1[i].X / FeetPerMeter, 8).ToString().Replace(",", ".");
+					apertureNode.AppendChild(p1xNode);
+					XmlNode p1yNode = xmlDocument.CreateElement("P1Y");
+					p1yNode.InnerText = Math.Round(aper1[i].Y / FeetPerMeter, 8).ToString().Replace(",", ".");
+					apertureNode.AppendChild(p1yNode);
+					XmlNode p1zNode = xmlDocument.CreateElement("P1Z");
+					p1zNode.InnerText = Math.Round(aper1[i].Z / FeetPerMeter, 8).ToString().Replace(",", ".");
+					apertureNode.AppendChild(p1zNode);
+					XmlNode p2xNode = xmlDocument.CreateElement("P2X");
+					p2xNode.InnerText = Math.Round(aper2[i].X / FeetPerMeter, 8).ToString().Replace(",", ".");
+					apertureNode.AppendChild(p2xNode);
+					XmlNode p2yNode = xmlDocument.CreateElement("P2Y");
+					p2yNode.InnerText = Math.Round(aper2[i].Y / FeetPerMeter, 8).ToString().Replace(",", ".");
+					apertureNode.AppendChild(p2yNode);
+					XmlNode p2zNode = xmlDocument.CreateElement("P2Z");
 					// P2Z is the aperture's top height from aperZ, not the Z of the second end
 					// point.
-					xmlNode38.InnerText = Math.Round(aperZ[i] / FeetPerMeter, 8).ToString().Replace(",", ".");
-					xmlNode27.AppendChild(xmlNode38);
-					XmlNode xmlNode39 = xmlDocument.CreateElement("BOX1");
-					xmlNode39.InnerText = firstBox.ToString();
-					xmlNode27.AppendChild(xmlNode39);
-					XmlNode xmlNode40 = xmlDocument.CreateElement("BOX2");
-					xmlNode40.InnerText = secondBox.ToString();
-					xmlNode27.AppendChild(xmlNode40);
+					p2zNode.InnerText = Math.Round(aperZ[i] / FeetPerMeter, 8).ToString().Replace(",", ".");
+					apertureNode.AppendChild(p2zNode);
+					XmlNode box1Node = xmlDocument.CreateElement("BOX1");
+					box1Node.InnerText = firstBox.ToString();
+					apertureNode.AppendChild(box1Node);
+					XmlNode box2Node = xmlDocument.CreateElement("BOX2");
+					box2Node.InnerText = secondBox.ToString();
+					apertureNode.AppendChild(box2Node);
 				}
-				XmlNode xmlNode41 = xmlDocument.CreateElement("Count");
-				xmlNode41.InnerText = aper_num.ToString();
-				xmlNode26.AppendChild(xmlNode41);
-				XmlNode xmlNode42 = xmlDocument.CreateElement("STAIRWAYLIST");
-				xmlNode8.AppendChild(xmlNode42);
-				XmlNode xmlNode43 = xmlDocument.CreateElement("Count");
-				xmlNode43.InnerText = "0";
-				xmlNode42.AppendChild(xmlNode43);
+				XmlNode apertureCountNode = xmlDocument.CreateElement("Count");
+				apertureCountNode.InnerText = aper_num.ToString();
+				apertureListNode.AppendChild(apertureCountNode);
+				XmlNode floorStairwayListNode = xmlDocument.CreateElement("STAIRWAYLIST");
+				floorNode.AppendChild(floorStairwayListNode);
+				XmlNode floorStairwayCountNode = xmlDocument.CreateElement("Count");
+				floorStairwayCountNode.InnerText = "0";
+				floorStairwayListNode.AppendChild(floorStairwayCountNode);
 			}
-			XmlNode xmlNode44 = xmlDocument.CreateElement("Count");
-			xmlNode44.InnerText = floorNumber.ToString();
-			xmlNode7.AppendChild(xmlNode44);
-			XmlNode xmlNode45 = xmlDocument.CreateElement("STAIRWAYLIST");
-			xmlNode2.AppendChild(xmlNode45);
-			XmlNode xmlNode46 = xmlDocument.CreateElement("Count");
-			xmlNode46.InnerText = "0";
-			xmlNode45.AppendChild(xmlNode46);
-			XmlNode xmlNode47 = xmlDocument.CreateElement("Roof");
-			xmlNode2.AppendChild(xmlNode47);
-			XmlNode xmlNode48 = xmlDocument.CreateElement("ID");
-			xmlNode48.InnerText = "-1";
-			xmlNode47.AppendChild(xmlNode48);
-			XmlNode xmlNode49 = xmlDocument.CreateElement("TP");
-			xmlNode49.InnerText = "0";
-			xmlNode47.AppendChild(xmlNode49);
-			XmlNode xmlNode50 = xmlDocument.CreateElement("NAME");
-			xmlNode50.InnerText = "Крыша";
-			xmlNode47.AppendChild(xmlNode50);
-			XmlNode xmlNode51 = xmlDocument.CreateElement("P1X");
-			xmlNode51.InnerText = "0";
-			xmlNode47.AppendChild(xmlNode51);
-			XmlNode xmlNode52 = xmlDocument.CreateElement("P1Y");
-			xmlNode52.InnerText = "0";
-			xmlNode47.AppendChild(xmlNode52);
-			XmlNode xmlNode53 = xmlDocument.CreateElement("P1Z");
-			xmlNode53.InnerText = "0";
-			xmlNode47.AppendChild(xmlNode53);
-			XmlNode xmlNode54 = xmlDocument.CreateElement("P2X");
-			xmlNode54.InnerText = "0";
-			xmlNode47.AppendChild(xmlNode54);
-			XmlNode xmlNode55 = xmlDocument.CreateElement("P2Y");
-			xmlNode55.InnerText = "0";
-			xmlNode47.AppendChild(xmlNode55);
-			XmlNode xmlNode56 = xmlDocument.CreateElement("P2Z");
-			xmlNode56.InnerText = "0";
-			xmlNode47.AppendChild(xmlNode56);
+			XmlNode floorCountNode = xmlDocument.CreateElement("Count");
+			floorCountNode.InnerText = floorNumber.ToString();
+			floorListNode.AppendChild(floorCountNode);
+			XmlNode stairwayListNode = xmlDocument.CreateElement("STAIRWAYLIST");
+			buildingNode.AppendChild(stairwayListNode);
+			XmlNode stairwayCountNode = xmlDocument.CreateElement("Count");
+			stairwayCountNode.InnerText = "0";
+			stairwayListNode.AppendChild(stairwayCountNode);
+			XmlNode roofNode = xmlDocument.CreateElement("Roof");
+			buildingNode.AppendChild(roofNode);
+			XmlNode roofIdNode = xmlDocument.CreateElement("ID");
+			roofIdNode.InnerText = "-1";
+			roofNode.AppendChild(roofIdNode);
+			XmlNode roofTpNode = xmlDocument.CreateElement("TP");
+			roofTpNode.InnerText = "0";
+			roofNode.AppendChild(roofTpNode);
+			XmlNode roofNameNode = xmlDocument.CreateElement("NAME");
+			roofNameNode.InnerText = "Крыша";
+			roofNode.AppendChild(roofNameNode);
+			XmlNode roofP1xNode = xmlDocument.CreateElement("P1X");
+			roofP1xNode.InnerText = "0";
+			roofNode.AppendChild(roofP1xNode);
+			XmlNode roofP1yNode = xmlDocument.CreateElement("P1Y");
+			roofP1yNode.InnerText = "0";
+			roofNode.AppendChild(roofP1yNode);
+			XmlNode roofP1zNode = xmlDocument.CreateElement("P1Z");
+			roofP1zNode.InnerText = "0";
+			roofNode.AppendChild(roofP1zNode);
+			XmlNode roofP2xNode = xmlDocument.CreateElement("P2X");
+			roofP2xNode.InnerText = "0";
+			roofNode.AppendChild(roofP2xNode);
+			XmlNode roofP2yNode = xmlDocument.CreateElement("P2Y");
+			roofP2yNode.InnerText = "0";
+			roofNode.AppendChild(roofP2yNode);
+			XmlNode roofP2zNode = xmlDocument.CreateElement("P2Z");
+			roofP2zNode.InnerText = "0";
+			roofNode.AppendChild(roofP2zNode);
 			xmlDocument.Save(pathToXml);
 		}
 	}
