@@ -1002,14 +1002,14 @@ namespace GeometryConvert
 									points_number++;
 									continue;
 								}
-								bool flag = false;
+								bool connected = false;
 								for (int j = 0; j < points_number; j++)
 								{
 									if (!point_equals_point(points[j], startPoint))
 									{
 										continue;
 									}
-									flag = true;
+									connected = true;
 									if (j + 1 < points_number && j - 1 > -1 && (point_equals_point(points[j + 1], endPoint) || point_equals_point(points[j - 1], endPoint)))
 									{
 										break;
@@ -1030,7 +1030,7 @@ namespace GeometryConvert
 									}
 									break;
 								}
-								if (!flag)
+								if (!connected)
 								{
 									for (int j = 0; j < points_number; j++)
 									{
@@ -1038,7 +1038,7 @@ namespace GeometryConvert
 										{
 											continue;
 										}
-										flag = true;
+										connected = true;
 										if (j + 1 < points_number && j - 1 > -1 && (point_equals_point(points[j + 1], startPoint) || point_equals_point(points[j - 1], startPoint)))
 										{
 											break;
@@ -1060,7 +1060,7 @@ namespace GeometryConvert
 										break;
 									}
 								}
-								if (!flag)
+								if (!connected)
 								{
 									points[points_number] = startPoint;
 									points_number++;
