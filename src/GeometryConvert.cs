@@ -240,7 +240,8 @@ namespace GeometryConvert
 
 		/// <summary>
 		/// Wraps an index into range 0 to b-1 for the values used here, where a lies between -b and
-		/// 2b-1; it is not a general modulo. Example: wrap_index(-1, 6) is 5 and wrap_index(6, 6) is 0.
+		/// 2b-1; it is not a general modulo. Example: wrap_index(-1, 6) is 5 and wrap_index(6, 6)
+		/// is 0.
 		/// </summary>
 		private int wrap_index(int a, int b)
 		{
@@ -712,8 +713,8 @@ namespace GeometryConvert
 		/// <summary>
 		/// Appends one box named ITEM&lt;n&gt; under the room GEOM and records its four plan
 		/// corners, level, TBox_ID and room id at slot box_num. Aperture matching later searches
-		/// those arrays. Corners are divided by FeetPerMeter on output; for example, 32.8 becomes 10.
-		/// DOWNXYZ keeps each corner's own Z and UPXYZ uses z for all four. Commas are replaced
+		/// those arrays. Corners are divided by FeetPerMeter on output; for example, 32.8 becomes
+		/// 10. DOWNXYZ keeps each corner's own Z and UPXYZ uses z for all four. Commas are replaced
 		/// with dots so that decimal-comma cultures still write dot decimals.
 		/// </summary>
 		private void createITEM(ref int numITEM, ref int TBox_ID, XYZ p1, XYZ p2, XYZ p3, XYZ p4, double z, XmlDocument xmlDocument, XmlNode geomNode, XYZ[] box1, XYZ[] box2, XYZ[] box3, XYZ[] box4, int[] boxID, int[] boxRoomID, ref int box_num, ElementId[] boxLevel, ElementId levelId, int TRoomID)
